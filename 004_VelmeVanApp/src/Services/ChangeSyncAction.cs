@@ -1,0 +1,21 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Media;
+using VelmeVan.App.Services;
+using VelmeVan.App.Views;
+using VelmeVan.Core.IO;
+using VelmeVan.Core.Kdbx;
+using VelmeVan.Core.Team;
+using VelmeVan.Core.UserName;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+using FluentIcons.Common;
+
+namespace VelmeVan.App.Services;
+
+/// <summary>
+/// Nothing is zero and therefore the default choice when none is set.
+/// </summary>
+public enum ChangeSyncAction { Nothing, SaveAndSync, WaitLonger }
