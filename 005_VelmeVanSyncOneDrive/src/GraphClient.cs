@@ -19,11 +19,14 @@ public sealed class GraphClient
 {
     private readonly HttpClient _http;
     private readonly MicrosoftAccount _account;
+    private readonly string _graphUrl;
 
-    public GraphClient(HttpClient http, MicrosoftAccount account)
+    /// <param name="graphUrl">Adresse von Microsoft Graph; leer = <c>https://graph.microsoft.com/v1.0</c>.</param>
+    public GraphClient(HttpClient http, MicrosoftAccount account, string? graphUrl = null)
     {
         _http = http ?? throw new ArgumentNullException(nameof(http));
         _account = account ?? throw new ArgumentNullException(nameof(account));
+        _graphUrl = string.IsNullOrWhiteSpace(graphUrl) ? "https://graph.microsoft.com/v1.0" : graphUrl.Trim().TrimEnd('/');
     }
 
     /// <summary>
@@ -124,7 +127,7 @@ public sealed class GraphClient
         // Every page after the first is fetched by its absolute next link, which already carries
         // the query. So only this first address is built here, and the loop sends with absolute
         // set to true.
-        string? next = "https://graph.microsoft.com/v1.0" + itemsPath
+        string? next = _graphUrl + itemsPath
             + "?$top=200&$select=id,name,size,eTag,cTag,file,folder,parentReference,lastModifiedDateTime,webUrl";
 
         // The loop ends only when Graph stops sending a next link. A page that parses to null also
@@ -332,7 +335,7 @@ public sealed class GraphClient
 
         // SendAsync disposes the request, and with it any content passed in. Callers must not
         // reuse a body after sending it.
-        using var request = new HttpRequestMessage(method, absolute ? path : "https://graph.microsoft.com/v1.0" + path);
+        using var request = new HttpRequestMessage(method, absolute ? path : _graphUrl + path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
         if (content is not null)

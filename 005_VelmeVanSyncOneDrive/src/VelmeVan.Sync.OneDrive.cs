@@ -25,6 +25,7 @@ public sealed class MicrosoftAccount
     private readonly MicrosoftIdentity _identity;
     private readonly ISecretStore _secrets;
     private readonly HttpClient _http;
+    private readonly string? _loginUrl;
 
     private string? _accessToken;
     private DateTimeOffset _accessTokenExpiresUtc;
@@ -35,11 +36,13 @@ public sealed class MicrosoftAccount
     private bool? _signedIn;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public MicrosoftAccount(MicrosoftIdentity identity, ISecretStore secrets, HttpClient http)
+    /// <param name="loginUrl">Adresse des Anmeldedienstes; leer = <c>https://login.microsoftonline.com</c>.</param>
+    public MicrosoftAccount(MicrosoftIdentity identity, ISecretStore secrets, HttpClient http, string? loginUrl = null)
     {
         _identity = identity ?? throw new ArgumentNullException(nameof(identity));
         _secrets = secrets ?? throw new ArgumentNullException(nameof(secrets));
         _http = http ?? throw new ArgumentNullException(nameof(http));
+        _loginUrl = loginUrl;
     }
 
     public MicrosoftIdentity Identity => _identity;
@@ -139,7 +142,8 @@ public sealed class MicrosoftAccount
             redirectUri: redirect.RedirectUri,
             scopes: MicrosoftIdentity.Scopes,
             state: state,
-            codeChallenge: OAuthPkce.CreateChallenge(verifier)));
+            codeChallenge: OAuthPkce.CreateChallenge(verifier),
+            loginUrl: _loginUrl));
 
         // Any earlier request without the matching state gets 404 inside the wait and never
         // reaches this line. ReadCallback still checks the state again and reads any error.
@@ -225,7 +229,7 @@ public sealed class MicrosoftAccount
 
     private async Task<TokenResponse> RequestTokenAsync(Dictionary<string, string> form, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, OAuthPkce.BuildTokenUrl(_identity.TenantId))
+        using var request = new HttpRequestMessage(HttpMethod.Post, OAuthPkce.BuildTokenUrl(_identity.TenantId, _loginUrl))
         { Content = new FormUrlEncodedContent(form) };
 
         HttpResponseMessage response;
@@ -363,7 +367,7 @@ public static class OAuthPkce
     /// Die Adresse, unter der die Anmeldung beginnt.
     /// </summary>
     public static string BuildAuthorizeUrl(string tenantId, string clientId, string redirectUri,
-        IReadOnlyList<string> scopes, string state, string codeChallenge)
+        IReadOnlyList<string> scopes, string state, string codeChallenge, string? loginUrl = null)
     {
         ArgumentException.ThrowIfNullOrEmpty(tenantId, nameof(tenantId));
         ArgumentException.ThrowIfNullOrEmpty(clientId, nameof(clientId));
@@ -389,13 +393,17 @@ public static class OAuthPkce
 
         // The tenant is escaped as a path segment, so a value containing "/" or "?" cannot change
         // the endpoint's path.
-        return $"https://login.microsoftonline.com/{Uri.EscapeDataString(tenantId)}/oauth2/v2.0/authorize{query}";
+        return $"{LoginBase(loginUrl)}/{Uri.EscapeDataString(tenantId)}/oauth2/v2.0/authorize{query}";
     }
 
     /// <summary>Die Adresse, über die der Zugang selbst bekannt wird: ein Aufruf im Inhalt der
     /// Anfrage, samt dem einmaligen Beweis aus der Anmeldung.</summary>
-    public static string BuildTokenUrl(string tenantId)
-        => "https://login.microsoftonline.com/" + Uri.EscapeDataString(tenantId) + "/oauth2/v2.0/token";
+    public static string BuildTokenUrl(string tenantId, string? loginUrl = null)
+        => LoginBase(loginUrl) + "/" + Uri.EscapeDataString(tenantId) + "/oauth2/v2.0/token";
+
+    /// <summary>Die Adresse des Anmeldedienstes; leer = die von Microsoft.</summary>
+    private static string LoginBase(string? loginUrl)
+        => string.IsNullOrWhiteSpace(loginUrl) ? "https://login.microsoftonline.com" : loginUrl.Trim().TrimEnd('/');
 
     /// <summary>
     /// Liest die Rücksendung der Anmeldung: den Code oder den gemeldeten Fehler.

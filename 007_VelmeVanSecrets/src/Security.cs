@@ -423,4 +423,30 @@ public sealed partial class MacBiometricGate : IBiometricGate
         public nuint Reserved;
         public nuint Size;
     }
+
+    /// <summary>
+    /// A global block whose invoke is Reply. Built once and kept for the process lifetime, so the
+    /// framework may copy or retain it freely.
+    /// </summary>
+    private static unsafe nint ReplyBlock()
+    {
+        if (_replyBlock != IntPtr.Zero) return _replyBlock;
+
+        var isa = dlsym(RtldDefault, "_NSConcreteGlobalBlock");
+        if (isa == IntPtr.Zero) throw new EntryPointNotFoundException("_NSConcreteGlobalBlock");
+
+        var descriptor = (BlockDescriptor*)Marshal.AllocHGlobal(sizeof(BlockDescriptor));
+        *descriptor = new BlockDescriptor { Reserved = 0, Size = (nuint)sizeof(BlockLiteral) };
+
+        var literal = (BlockLiteral*)Marshal.AllocHGlobal(sizeof(BlockLiteral));
+        *literal = new BlockLiteral
+        {
+            Isa = isa,
+            Flags = 1 << 28,    // BLOCK_IS_GLOBAL
+            Reserved = 0,
+            Invoke = (nint)(delegate* unmanaged<void*, byte, void*, void>)&Reply,
+            Descriptor = (nint)descriptor,
+        };
+        return _replyBlock = (nint)literal;
+    }
 }

@@ -39,7 +39,7 @@ public sealed class NextcloudProvider : ISyncProvider
         var result = await _dav.DownloadAsync(_remotePath, cancellationToken).ConfigureAwait(false);
         // The ETag travels with the bytes so a later upload can pass it as If-Match and fail
         // instead of overwriting someone else's change.
-        return result is null ? null : new RemoteDatabase(result.Value.Bytes, result.Value.ETag);
+        return result is null ? null : new RemoteDatabase(result.Value.Content, result.Value.ETag);
     }
 
     /// <exception cref="PreconditionFailedException"><paramref name="ifMatchVersion"/> is no longer the file's ETag.</exception>

@@ -243,9 +243,9 @@ public sealed partial class WebDavClient
                 RelativePath: parentRelative.Length == 0 ? name : parentRelative + "/" + name,
                 IsFolder: isFolder,
                 ETag: ownEtag,
-                Length: long.TryParse(prop.Element(Dav + "getcontentlength")?.Value,
+                Size: long.TryParse(prop.Element(Dav + "getcontentlength")?.Value,
                     NumberStyles.Integer, CultureInfo.InvariantCulture, out long len) ? len : 0,
-                LastModifiedOnServer: DateTimeOffset.TryParse(prop.Element(Dav + "getlastmodified")?.Value,
+                Modified: DateTimeOffset.TryParse(prop.Element(Dav + "getlastmodified")?.Value,
                     CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var modified)
                     ? modified
                     : null);

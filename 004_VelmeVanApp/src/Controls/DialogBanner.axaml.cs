@@ -42,13 +42,4 @@ public partial class DialogBanner : UserControl
     {
         set => SetValue(SymbolProperty, value);
     }
-
-    [SuppressMessage("Style", "IDE0060", Justification = "Generated boilerplate from Avalonia.Generators.")]
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
 }

@@ -115,6 +115,12 @@ public sealed class AppSettings
     public List<DatabaseSyncLink> SyncLinks { get; set; } = new();
     public string MicrosoftClientId { get; set; } = string.Empty;
     public string MicrosoftTenantId { get; set; } = string.Empty;
+    /// <summary>
+    /// Addresses of Microsoft Graph and of the Microsoft sign-in; empty = Microsoft's own
+    /// (https://graph.microsoft.com/v1.0, https://login.microsoftonline.com).
+    /// </summary>
+    public string MicrosoftGraphUrl { get; set; } = string.Empty;
+    public string MicrosoftLoginUrl { get; set; } = string.Empty;
     public string NextcloudServer { get; set; } = string.Empty;
     public string NextcloudLoginName { get; set; } = string.Empty;
     public bool SyncAfterSave { get; set; } = true;

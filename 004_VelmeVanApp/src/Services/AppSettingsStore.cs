@@ -131,6 +131,19 @@ public static partial class AppSettingsStore
     }
 
     /// <summary>
+    /// Die Datei lesen; hält ein anderer Prozess sie gerade gesperrt, kurz erneut versuchen.
+    /// Bleibt sie gesperrt oder fehlen die Rechte, geht die Ausnahme an den Aufrufer.
+    /// </summary>
+    private static string ReadWithRetry(string path)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { return File.ReadAllText(path); }
+            catch (IOException) when (attempt < 3 && File.Exists(path)) { Thread.Sleep(100); }
+        }
+    }
+
+    /// <summary>
     /// Einstellungen als JSON Text, Grundlage des Vergleichs in <see cref="Save"/>.
     /// </summary>
     private static string Serialize(AppSettings settings) =>

@@ -167,7 +167,7 @@ public static class AppTray
                 ShowMainWindow();
 
                 if (await UnsavedChangesPrompt.ResolveAsync(_mainWindow, main, closingReasonKey)
-                    != UnsavedChangesDecision.Proceed) return;
+                    != UnsavedChangesPrompt.Outcome.Proceed) return;
             }
             finally
             {

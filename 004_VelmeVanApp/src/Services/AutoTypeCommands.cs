@@ -108,7 +108,7 @@ public static class AutoTypeCommands
         var dialog = new AppDialog
         {
             Title = Strings.Get("TitelAutoTypeFehlgeschlagen"),
-            Symbol = Symbol.CutCopy,
+            Symbol = Symbol.Cut,
             Content = DialogText.Body(failure.Message),
             CloseButtonText = "OK"
         };

@@ -228,7 +228,7 @@ public static class BiometricUnlockCommands {
         byte[]? key;
         // A keychain that refuses to answer leaves the record at the old path untouched; only a
         // key that is proven missing or unreadable leads to revocation.
-        try { key = ReadKey(record); } catch (SecretStoreException) { return; }
+        try { key = ReadKey(record); } catch (Exception e) when (KeychainUnreachable(e)) { return; }
 
         var password = key is null ? null : QuickUnlockEnvelope.Open(record.Ciphertext, key, fromPath);
         if (password is null) {
@@ -281,8 +281,15 @@ public static class BiometricUnlockCommands {
     static void DeleteKey(BiometricUnlockRecord record) {
         if (string.IsNullOrEmpty(record.SecretKey)) return;
         // A failed delete is ignored so that Revoke and RevokeAll still clear the records.
-        try { Secrets.Delete(record.SecretKey); } catch (SecretStoreException) { }
+        try { Secrets.Delete(record.SecretKey); } catch (Exception e) when (KeychainUnreachable(e)) { }
     }
+
+    /// <summary>
+    /// Der Schlüsselbund sagt Nein, oder es gibt ihn gar nicht: außerhalb von macOS fehlen seine
+    /// Bibliotheken (ein Eintrag aus einer vom Mac kopierten Einstellung).
+    /// </summary>
+    static bool KeychainUnreachable(Exception e) =>
+        e is SecretStoreException or DllNotFoundException or EntryPointNotFoundException or TypeInitializationException;
 
     /// <summary>
     /// Legt den Schlüssel an, nachdem der Durchgang zugestimmt hat.
@@ -293,7 +300,7 @@ public static class BiometricUnlockCommands {
         if (!proof.IsSuccess) {
             // Cancelling is the user's choice and gets no error dialog; any other failure is
             // shown.
-            if (proof.Outcome != BiometricOutcome.Canceled)
+            if (proof.Outcome != BiometricOutcome.Cancelled)
                 await Tell(owner, title, proof.Message ?? Strings.Get("BiometrieNichtEingerichtet"));
             return false;
         }

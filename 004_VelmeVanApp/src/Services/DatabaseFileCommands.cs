@@ -28,7 +28,7 @@ public static class DatabaseFileCommands
         if (string.IsNullOrEmpty(path))
             return null;
 
-        var prompt = MasterKeyWindow.Create(Strings.Get("PromptMasterPasswortFestlegen"), createNew: true);
+        var prompt = MasterKeyWindow.Create(Strings.Get("PromptMasterPasswortFestlegen"), requireConfirmation: true);
         var masterPassword = await prompt.ShowDialog<string?>(owner);
         if (masterPassword is null)
             return null;
@@ -86,7 +86,7 @@ public static class DatabaseFileCommands
         // success, anything else falls through to the prompt.
         var biometric = await BiometricUnlockCommands.TryUnlockAsync(owner, path,
             pw => opened.Open(path, pw, KeyFileMemory.For(AppSettingsStore.Current.KeyFiles, path)));
-        if (biometric == BiometricUnlockOutcome.Opened)
+        if (biometric == BiometricUnlockCommands.UnlockOutcome.Opened)
         {
             Remember(path);
             return opened;
@@ -175,7 +175,7 @@ public static class DatabaseFileCommands
         // An enrolled database is unlocked touchlessly first; only when that fails does the manual prompt appear.
         var biometric = await BiometricUnlockCommands.TryUnlockAsync(owner, path,
             pw => tab.Unlock(pw, KeyFileMemory.For(AppSettingsStore.Current.KeyFiles, path)));
-        if (biometric == BiometricUnlockOutcome.Opened)
+        if (biometric == BiometricUnlockCommands.UnlockOutcome.Opened)
         {
             Remember(path);
             return true;
@@ -210,7 +210,7 @@ public static class DatabaseFileCommands
     public static async Task ChangeMasterKeyAsync(Window owner, VaultViewModel vault)
     {
         var path = vault.DatabasePath;
-        var prompt = MasterKeyWindow.Create(Strings.Get("PromptHauptkennwortAendern"), createNew: true);
+        var prompt = MasterKeyWindow.Create(Strings.Get("PromptHauptkennwortAendern"), requireConfirmation: true);
         prompt.PresetKeyFile(KeyFileMemory.For(AppSettingsStore.Current.KeyFiles, path));
         var masterPassword = await prompt.ShowDialog<string?>(owner);
         if (masterPassword is null)

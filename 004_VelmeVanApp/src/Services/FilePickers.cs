@@ -76,7 +76,7 @@ public static class FilePickers
             var confirm = new AppDialog
             {
                 Title = Strings.Get("DateiErsetzenTitel"),
-                Symbol = Symbol.WarningAlert,
+                Symbol = Symbol.Warning,
                 Content = DialogText.Body(Strings.Format("DateiErsetzenFrage", fixedPath)),
                 PrimaryButtonText = Strings.Get("Ueberschreiben"),
                 CloseButtonText = Strings.Get("Abbrechen"),

@@ -9,9 +9,9 @@ namespace VelmeVan.App.Services;
 /// </summary>
 public static class ForegroundTarget
 {
-    /// <summary>The process currently in front.</summary>
-    public static long Current() => MacFrontmostApplication.FrontmostProcessId();
+    /// <summary>The process currently in front; 0 off macOS, where nothing is looked up.</summary>
+    public static long Current() => OperatingSystem.IsMacOS() ? MacFrontmostApplication.FrontmostProcessId() : 0;
 
     /// <summary>The process owning a window remembered when focus was taken.</summary>
-    public static long Of(nint remembered) => MacFrontmostApplication.ProcessIdOf(remembered);
+    public static long Of(nint remembered) => OperatingSystem.IsMacOS() ? MacFrontmostApplication.ProcessIdOf(remembered) : 0;
 }

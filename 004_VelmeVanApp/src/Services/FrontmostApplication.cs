@@ -11,14 +11,18 @@ namespace VelmeVan.App.Services;
 public static class FrontmostApplication
 {
     /// <summary>An opaque identifier for the current frontmost application.</summary>
-    public static nint Remember() => MacFrontmostApplication.Remember();
+    /// <remarks>Zero off macOS, where there is no application to remember.</remarks>
+    public static nint Remember() => OperatingSystem.IsMacOS() ? MacFrontmostApplication.Remember() : 0;
 
     /// <returns>
     /// Whether the application was still running and the request to bring it back
     /// to the front has been made.
     /// </returns>
-    public static bool Restore(nint handle) => MacFrontmostApplication.Restore(handle);
+    public static bool Restore(nint handle) => OperatingSystem.IsMacOS() && MacFrontmostApplication.Restore(handle);
 
     /// <summary>Drops the box an application was remembered in, once it has been returned to.</summary>
-    public static void Forget(nint handle) => MacFrontmostApplication.Forget(handle);
+    public static void Forget(nint handle)
+    {
+        if (OperatingSystem.IsMacOS()) MacFrontmostApplication.Forget(handle);
+    }
 }

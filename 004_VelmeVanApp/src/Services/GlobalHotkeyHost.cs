@@ -11,13 +11,18 @@ namespace VelmeVan.App.Services
     public static class GlobalHotkeyHost
     {
         /// <summary>
-        /// Every registration goes through MacGlobalHotkey, whatever the platform. onPressed runs
-        /// when the chord is pressed.
+        /// Goes to the registrar of the running system: MacGlobalHotkey on macOS,
+        /// WindowsGlobalHotkey on Windows; elsewhere nothing registers and the answer says so.
+        /// onPressed runs when the chord is pressed.
         /// </summary>
         public static HotkeyRegistration Register(GlobalHotkey which, PhysicalKey key,
             KeyModifiers modifiers, Action onPressed)
         {
-            return MacGlobalHotkey.Register(which, key, modifiers, onPressed);
+            if (OperatingSystem.IsMacOS())
+                return MacGlobalHotkey.Register(which, key, modifiers, onPressed);
+            if (OperatingSystem.IsWindows())
+                return WindowsGlobalHotkey.Register(which, key, modifiers, onPressed);
+            return HotkeyRegistration.Failed("HotkeyNichtUnterstuetzt");
         }
 
         /// <summary>
@@ -25,13 +30,22 @@ namespace VelmeVan.App.Services
         /// </summary>
         public static void Unregister(GlobalHotkey which)
         {
-            MacGlobalHotkey.Unregister(which);
+            if (OperatingSystem.IsMacOS())
+                MacGlobalHotkey.Unregister(which);
+            else if (OperatingSystem.IsWindows())
+                WindowsGlobalHotkey.Unregister(which);
         }
 
         /// <summary>
         /// Withdraws every chord registered through this host.
         /// </summary>
-        public static void UnregisterAll() => MacGlobalHotkey.UnregisterAll();
+        public static void UnregisterAll()
+        {
+            if (OperatingSystem.IsMacOS())
+                MacGlobalHotkey.UnregisterAll();
+            else if (OperatingSystem.IsWindows())
+                WindowsGlobalHotkey.UnregisterAll();
+        }
 
         /// <summary>
         /// Whether the key with these modifiers translates into a chord the

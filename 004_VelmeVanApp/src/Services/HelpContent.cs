@@ -112,7 +112,7 @@ public static class HelpContent
             // gesture is the current one, so a rebinding shows up here.
             yield return (
                 VelmeVan.App.Localisation.Strings.Get(command.LabelKey),
-                command.Current().Gesture);
+                command.Current().gesture);
         }
     }
 

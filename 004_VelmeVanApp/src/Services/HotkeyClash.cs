@@ -4,9 +4,6 @@ using VelmeVan.App.Localisation;
 
 namespace VelmeVan.App.Services;
 
-/// <summary>Whether a clashing combination belongs to a system-wide hotkey or an in-window shortcut.</summary>
-public enum HotkeyScope { SystemWide, InWindow }
-
 /// <summary>The label and scope of the binding a combination clashes with.</summary>
 public sealed record HotkeyClash(string Label, HotkeyScope Scope);
 

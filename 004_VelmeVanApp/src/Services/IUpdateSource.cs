@@ -13,7 +13,7 @@ namespace VelmeVan.App.Services;
 public interface IUpdateSource
 {
     /// <summary>Holt das signierte Manifest samt Signatur.</summary>
-    Task<(byte[] ManifestBytes, byte[] Signature)> FetchManifestAsync(CancellationToken cancel);
+    Task<(byte[] Manifest, byte[] Signature)> FetchManifestAsync(CancellationToken cancel);
 
     /// <summary>Lädt ein Installationspaket in eine Datei.</summary>
     Task DownloadPackageAsync(UpdatePackage package, string targetFile,

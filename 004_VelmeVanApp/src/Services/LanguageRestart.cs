@@ -61,7 +61,7 @@ public static class LanguageRestart
         // Before the process is replaced, unsaved work may not silently be lost; cancelling the
         // prompt cancels the restart.
         if (shell is not null
-            && await UnsavedChangesPrompt.ResolveAsync(owner, shell, "TextFurDenNeustartBeendet") == VaultCloseChoice.Cancel)
+            && await UnsavedChangesPrompt.ResolveAsync(owner, shell, "TextFurDenNeustartBeendet") == UnsavedChangesPrompt.Outcome.Cancel)
         {
             // Cancelling the unsaved-changes prompt keeps the process and all open work as they
             // are.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Avalonia.Input;
 using Avalonia.Threading;
 
 namespace VelmeVan.App.Services;
@@ -22,6 +23,10 @@ public static class MacGlobalHotkey
 
     // Kennung der eigenen Kürzel ('CPSS').
     private const uint HotKeySignature = 0x43505353;
+
+    // 'keyb' (kEventClassKeyboard) und kEventHotKeyPressed.
+    private const uint KeyboardEventClass = 0x6B657962;
+    private const uint HotKeyPressedKind = 5;
 
     /// <summary>
     /// Carbon status codes: zero is success; the not-handled code lets Carbon pass the event on to
@@ -141,6 +146,53 @@ public static class MacGlobalHotkey
         Dispatcher.UIThread.Post(slot.OnPressed);
         // Posting returns at once, so Carbon's event loop is never blocked by the action.
         return NoErr;
+    }
+
+    /// <summary>
+    /// Belegt das Kürzel systemweit. Eine neue Belegung derselben Kennung ersetzt die alte.
+    /// </summary>
+    public static unsafe HotkeyRegistration Register(GlobalHotkey which, PhysicalKey key,
+        KeyModifiers modifiers, Action onPressed)
+    {
+        if (!HotkeyGesture.TryTranslate(key, modifiers, out var keyCode, out var carbonModifiers))
+        {
+            return HotkeyRegistration.Failed("HotkeyTasteNichtGeeignet");
+        }
+
+        Unregister(which);
+
+        var target = GetApplicationEventTarget();
+        if (target == nint.Zero)
+        {
+            return HotkeyRegistration.Failed("HotkeyKeinEventTarget");
+        }
+
+        // Der Rückruf wird einmal eingehängt und gilt für alle Kürzel; er ordnet sie über die
+        // Kennung zu.
+        if (_handler == nint.Zero)
+        {
+            EventTypeSpec[] pressed = [new EventTypeSpec { EventClass = KeyboardEventClass, EventKind = HotKeyPressedKind }];
+            var status = InstallEventHandler(target,
+                (nint)(delegate* unmanaged<nint, nint, nint, int>)&OnHotKey, pressed.Length, pressed,
+                nint.Zero, out var handler);
+            if (status != NoErr)
+            {
+                return HotkeyRegistration.Failed($"HotkeyHandlerFehlgeschlagen:{status}");
+            }
+            _handler = handler;
+        }
+
+        var id = new EventHotKeyID { Signature = HotKeySignature, Id = (uint)which };
+        var error = RegisterEventHotKey(keyCode, carbonModifiers, id, target, 0, out var hotKey);
+        if (error != NoErr)
+        {
+            // eventHotKeyExistsErr (-9878): somebody else holds the combination.
+            return HotkeyRegistration.Failed($"HotkeyBelegt:{error}");
+        }
+
+        // Only a registration Carbon accepted gets a slot, so Slots never names a dead hotkey.
+        Slots[(uint)which] = new Slot(hotKey, onPressed);
+        return HotkeyRegistration.Success;
     }
 
     public static void Unregister(GlobalHotkey which)

@@ -75,9 +75,10 @@ public static class MacWindowEffects
     public static int KeepBlurActiveWhenInactive(Window window)
     {
         // A window without a native handle yet is skipped and reported as 0 views, not as an
-        // error.
+        // error. Off macOS the handle is no Cocoa object and there is no libobjc, so every method
+        // here does nothing there.
         var handle = window.TryGetPlatformHandle();
-        if (handle == null || handle.Handle == nint.Zero)
+        if (!OperatingSystem.IsMacOS() || handle == null || handle.Handle == nint.Zero)
         {
             return 0;
         }
@@ -136,7 +137,7 @@ public static class MacWindowEffects
     public static bool ClearWindowBackground(Window window)
     {
         var handle = window.TryGetPlatformHandle();
-        if (handle == null || handle.Handle == nint.Zero)
+        if (!OperatingSystem.IsMacOS() || handle == null || handle.Handle == nint.Zero)
         {
             return false;
         }
@@ -173,7 +174,7 @@ public static class MacWindowEffects
     public static bool ShowOverFullScreenApps(Window window)
     {
         var handle = window.TryGetPlatformHandle();
-        if (handle == null || handle.Handle == nint.Zero)
+        if (!OperatingSystem.IsMacOS() || handle == null || handle.Handle == nint.Zero)
         {
             return false;
         }
@@ -197,7 +198,7 @@ public static class MacWindowEffects
     public static int RoundBlurCorners(Window window, double radius)
     {
         var handle = window.TryGetPlatformHandle();
-        if (handle == null || handle.Handle == nint.Zero)
+        if (!OperatingSystem.IsMacOS() || handle == null || handle.Handle == nint.Zero)
         {
             return 0;
         }

@@ -371,7 +371,7 @@ private static bool IsSyncLinked => Vault?.IsSyncLinked == true;
     private static async Task OnNewEntry()
     {
         if (MainWindow == null || Vault == null) return;
-        await EntryDialogCommands.CreateAsync(MainWindow, Vault, initialUrl: null, initialTitle: null, manually: false);
+        await EntryDialogCommands.CreateAsync(MainWindow, Vault, titleSeed: null, saveAfterwards: false);
     }
 
     private static async Task OnNewGroup()
@@ -383,7 +383,7 @@ private static bool IsSyncLinked => Vault?.IsSyncLinked == true;
     private static async Task OnEditEntry()
     {
         if (MainWindow == null || Vault == null) return;
-        await EntryDialogCommands.EditAsync(MainWindow, Vault, null, manually: false);
+        await EntryDialogCommands.EditAsync(MainWindow, Vault, null, saveAfterwards: false);
     }
 
     private static async Task OnDuplicateEntry()
@@ -463,7 +463,7 @@ private static bool IsSyncLinked => Vault?.IsSyncLinked == true;
     private static async Task OnSync()
     {
         if (MainWindow == null || Vault == null) return;
-        await SyncCommands.SyncAsync(MainWindow, Vault, userInitiated: false);
+        await SyncCommands.SyncAsync(MainWindow, Vault, silent: true);
     }
 
     private static async Task OnCloseDatabase()

@@ -17,7 +17,7 @@ public static class PasswordGeneratorCommands
     /// </summary>
     public static async Task OpenAndCopyAsync(Window? owner)
     {
-        PasswordGeneratorWindow dlg = new(forClipboard: true);
+        PasswordGeneratorWindow dlg = new(copiesToClipboard: true);
         // A hidden or missing owner cannot carry a modal dialog, so the generator then opens as
         // its own window.
         var result = owner is { IsVisible: true }

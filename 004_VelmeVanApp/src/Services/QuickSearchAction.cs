@@ -1,6 +1,4 @@
 using Avalonia.Threading;
-using VelmeVan.Core.IO;
-using VelmeVan.Core.Strings;
 using VelmeVan.Secrets;
 using CommunityToolkit.Mvvm.Messaging;
 

@@ -344,7 +344,7 @@ public static class SyncCommands
     {
         switch (result.Status)
         {
-            case SyncStatus.InSync:
+            case SyncStatus.AlreadyUpToDate:
                 StatusMessage.Instance.ShowSuccess(Strings.Get("SyncBereitsAktuell"));
                 break;
             case SyncStatus.Created:
@@ -353,7 +353,7 @@ public static class SyncCommands
             case SyncStatus.Uploaded:
                 StatusMessage.Instance.ShowSuccess(Strings.Get("SyncHochgeladen"));
                 break;
-            case SyncStatus.MergedAndUploaded:
+            case SyncStatus.Merged:
                 StatusMessage.Instance.ShowSuccess(Strings.Get("SyncZusammengefuhrtUndHochgeladen"));
                 break;
             case SyncStatus.Conflict:
@@ -507,7 +507,7 @@ public static class SyncCommands
     /// </summary>
     public static Task ConnectToServerAsync(Window owner)
         => ShowAsync(owner, Strings.Get("TitelServerNochNicht"), Strings.Get("TextServerNochNicht"),
-                     Symbol.Nas);
+                     Symbol.Server);
 
     /// <summary>Zuerst anmelden, dann den OneDrive-Datei-Auswahldialog öffnen.</summary>
     public static async Task SetUpAsync(Window owner, MainWindowViewModel shell)
@@ -575,7 +575,7 @@ public static class SyncCommands
 
         try
         {
-            if (await provider.GetMetadataAsync().ConfigureAwait(true) is null)
+            if (await provider.GetMetadataAsync(CancellationToken.None).ConfigureAwait(true) is null)
             {
                 await ShowAsync(owner, Strings.Get("TitelNichtGefunden"),
                                 Strings.Format("TextDortLiegtKeineDatei", remoteFileName),
@@ -603,7 +603,7 @@ public static class SyncCommands
             }
             else
             {
-                var remote = await provider.DownloadAsync().ConfigureAwait(true);
+                var remote = await provider.DownloadAsync(CancellationToken.None).ConfigureAwait(true);
                 if (remote is null)
                 {
                     await ShowAsync(owner, Strings.Get("TitelNichtGefunden"),

@@ -40,6 +40,7 @@ public static class SyncServices
     private static readonly object Gate = new();
     private static MicrosoftAccount? _account;
     private static MicrosoftIdentity? _accountIdentity;
+    private static string? _accountLoginUrl;
 
     /// <summary>The Microsoft (OneDrive) identity from the settings, or the default one when the settings leave it blank.</summary>
     public static MicrosoftIdentity Identity
@@ -64,17 +65,19 @@ public static class SyncServices
         {
             // Read outside the lock; the settings lookup does not need the gate.
             MicrosoftIdentity identity = Identity;
+            string loginUrl = AppSettingsStore.Current.MicrosoftLoginUrl;
             lock (Gate)
             {
                 // This relies on value equality of MicrosoftIdentity, so equal ids keep the
                 // existing account and its cached sign-in.
-                if (_account is null || _accountIdentity != identity)
+                if (_account is null || _accountIdentity != identity || _accountLoginUrl != loginUrl)
                 {
                     // The old account is simply dropped, so a changed identity means signing in
                     // again.
                     _account = new MicrosoftAccount(
-                        identity, SecretStore.Current, Http);
+                        identity, SecretStore.Current, Http, loginUrl);
                     _accountIdentity = identity;
+                    _accountLoginUrl = loginUrl;
                 }
                 return _account;
             }
@@ -82,7 +85,7 @@ public static class SyncServices
     }
 
     /// <returns>The Microsoft Graph drive client for the app, signed in through <see cref="Account">the shared account</see>.</returns>
-    public static GraphClient Graph => new(Http, Account);
+    public static GraphClient Graph => new(Http, Account, AppSettingsStore.Current.MicrosoftGraphUrl);
 
     /// <returns>The shared Nextcloud account sign-in for the app.</returns>
     public static NextcloudAccounts Nextcloud { get; } = new(SecretStore.Current);

@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using VelmeVan.App.Controls;
 using FluentAvalonia.Styling;
 using FluentIcons.Common;
-using ThemeUI = VelmeVan.App.Theme;
 
 namespace VelmeVan.App.Services;
 

@@ -297,7 +297,8 @@ public static class UpdateCommands
         UpdatePackage? package = decision.Manifest?.FindDownload(RuntimeIdentifier, "msi");
         // An MSI package that is present but invalid is reported with its own reason instead of
         // the missing-package message.
-        if (package is null || !package.IsValid(out string reason))
+        string reason = string.Empty;
+        if (package is null || !package.IsValid(out reason))
         {
             await ShowAsync(owner, Strings.Get("TitelUpdateNichtMoglich"),
                 package is null ? Strings.Format("FehlerUpdateKeineMsi", RuntimeIdentifier) : reason,

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using VelmeVan.App.Controls;
-using VelmeVan.Core.UserName;
 using CommunityToolkit.Mvvm.Input;
 using VelmeVan.Sync.Protocol;
 using FluentIcons.Common;

@@ -110,18 +110,18 @@ public static class WindowsMsiUpdate
     public static Task StartInstallAsync(string downloadDirectory, string msiFile, UpdatePackage package,
         string installation)
     {
-        // A fresh GUID per run gives each run its own work directory, which also serves as its
-        // cancellation file.
+        // A fresh GUID per run gives each run its own work directory, which also holds its
+        // ready file.
         string workDirectory = WorkDirectoryFor(Guid.NewGuid());
         return WindowsUpdateScripts.StartAsync(
             Path.Combine(downloadDirectory, "msi-update.ps1"),
             WindowsUpdateScripts.BuildMsiInstallScript(Environment.ProcessId, msiFile, package.Sha256,
                 downloadDirectory, installation, workDirectory, RestoreRoot,
-                Squish(UpgradeCode), starterWaitsForExit: true,
+                Squish(UpgradeCode), startUnelevated: true,
                 logFile: WindowsUpdateScripts.MsiLogFileFor(RestoreRoot)),
-            cancellationFile: workDirectory,
-            waitsForOwner: true,
-            runsIn: RestoreRoot);
+            workDirectory: workDirectory,
+            elevate: true,
+            protectedRoot: RestoreRoot);
     }
 
     /// <summary>Starts the program that installs the previous package and, once that ran, this one again.</summary>
@@ -137,11 +137,11 @@ public static class WindowsMsiUpdate
         return WindowsUpdateScripts.StartAsync(
             Path.Combine(location, "msi-rollback.ps1"),
             WindowsUpdateScripts.BuildMsiRollbackScript(Environment.ProcessId, installation,
-                workDirectory, RestoreRoot, Squish(UpgradeCode), starterWaitsForExit: true,
+                workDirectory, RestoreRoot, Squish(UpgradeCode), startUnelevated: true,
                 logFile: WindowsUpdateScripts.MsiLogFileFor(RestoreRoot)),
-            cancellationFile: workDirectory,
-            waitsForOwner: true,
-            runsIn: RestoreRoot);
+            workDirectory: workDirectory,
+            elevate: true,
+            protectedRoot: RestoreRoot);
     }
 
     private static string Reverse(string s)

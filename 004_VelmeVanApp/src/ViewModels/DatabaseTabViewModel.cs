@@ -59,7 +59,7 @@ public sealed partial class DatabaseTabViewModel : ViewModelBase
 
         // A failed save stops a manual lock, keeping the user's changes open; an automatic lock
         // may go on only with a recovery copy.
-        if (Vault is { IsDirty: true } vault && !vault.TrySave(showSuccess: false))
+        if (Vault is { IsDirty: true } vault && !vault.TrySave(raiseSaved: false))
         {
             // The database could not be saved. Only an automatic lock goes
             // ahead, and only once the unsaved bytes are kept in a recovery copy.

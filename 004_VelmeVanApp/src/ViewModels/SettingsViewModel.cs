@@ -438,7 +438,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         var clash = HotkeyConflicts.ForSystemWide(gesture, row.Which, SystemWideBindings(), InWindowBindings());
         if (clash is not null)
         {
-            row.Reject(HotkeyConflicts.Describe(clash, ShortcutBindings.Display(gesture)));
+            row.Reject(HotkeyConflicts.Describe(clash, ShortcutBindings.Display(gesture, true)));
             return false;
         }
         // Only reached when no clash was found; the row decides whether the binding takes effect
@@ -460,7 +460,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         Shortcuts.Clear();
         // Effective merges the stored overrides with the defaults; every editable action is looked
         // up in the result, so each one needs an entry there.
-        var active = ShortcutBindings.Effective(AppSettingsStore.Current.ShortcutOverrides);
+        var active = ShortcutBindings.Effective(AppSettingsStore.Current.ShortcutOverrides, true);
         foreach (var action in ShortcutBindings.Editable)
             Shortcuts.Add(new ShortcutRowViewModel(action, active[action], true));
     }
@@ -501,7 +501,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         // so unsaved edits take part.
         if (ShortcutBindings.Conflict(InWindowBindings(), row.Action, gesture) is { } other)
         {
-            ShortcutHint = Strings.Format("HinweisBelegt", ShortcutBindings.Display(gesture), ShortcutBindings.Label(other));
+            ShortcutHint = Strings.Format("HinweisBelegt", ShortcutBindings.Display(gesture, true), ShortcutBindings.Label(other));
             return false;
         }
 
@@ -510,11 +510,11 @@ public sealed partial class SettingsViewModel : ViewModelBase
         var crossScope = HotkeyConflicts.ForInWindow(gesture, SystemWideBindings());
         if (crossScope is not null)
         {
-            ShortcutHint = HotkeyConflicts.Describe(crossScope, ShortcutBindings.Display(gesture));
+            ShortcutHint = HotkeyConflicts.Describe(crossScope, ShortcutBindings.Display(gesture, true));
             return false;
         }
 
-        row.Set(gesture, isDefault: true);
+        row.Set(gesture, true);
         // Recording stops only on success; on a rejection the row keeps recording so another
         // combination can be tried.
         StopRecording();
@@ -528,7 +528,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     public void ResetShortcuts()
     {
         foreach (var r in Shortcuts)
-            r.Set(ShortcutBindings.Default(r.Action), isDefault: true);
+            r.Set(ShortcutBindings.Default(r.Action, true), true);
         StopRecording();
         SaveShortcuts();
         // The defaults can still clash with a global hotkey, so after the reset the overlap is
@@ -544,7 +544,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     {
         var overlap = HotkeyConflicts.FirstAcross(SystemWideBindings(), InWindowBindings());
         // Only the first overlap found is reported; with none, any earlier hint is cleared.
-        ShortcutHint = overlap is null ? string.Empty : HotkeyConflicts.Describe(overlap.Value, ShortcutBindings.Display(overlap.Value.Gesture));
+        ShortcutHint = overlap is null ? string.Empty : HotkeyConflicts.Describe(overlap.Value, ShortcutBindings.Display(overlap.Value.Gesture, true));
     }
 
     /// <summary>

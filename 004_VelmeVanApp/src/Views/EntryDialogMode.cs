@@ -5,8 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using VelmeVan.App.Controls;
 using VelmeVan.App.Services;
-using VelmeVan.Core.Autotype;
-using VelmeVan.Core.Kdbx;
 
 namespace VelmeVan.App.Views;
 

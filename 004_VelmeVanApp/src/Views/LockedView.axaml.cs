@@ -81,7 +81,7 @@ public partial class LockedView : UserControl
         var result = await BiometricUnlockCommands.TryUnlockAsync(owner, path, pw =>
             vm.Session.Unlock(pw, KeyFileMemory.For(AppSettingsStore.Current.KeyFiles, path)));
 
-        if (result == BiometricUnlockResult.Unlocked)
+        if (result == BiometricUnlockCommands.UnlockOutcome.Opened)
             vm.OnUnlocked();
     }
 

@@ -35,7 +35,7 @@ public partial class MasterKeyWindow : Window
     /// new master password a user typically wants to pair it with a freshly generated .keyx file; the
     /// button point-and-clicks one via <see cref="KeePassLib.Keys.KcpKeyFile.Create(string, byte[])"/>. The
     /// user may also pick an **existing** .keyx via the open-file icon.</summary>
-    public static MasterKeyWindow Create(string prompt, bool requireConfirmation)
+    public static MasterKeyWindow Create(string prompt, bool requireConfirmation = false)
     {
         // Replaces the default subtitle set in the XAML with the caller's prompt.
         var w = new MasterKeyWindow { Banner = { Subtitle = prompt } };
@@ -99,7 +99,7 @@ public partial class MasterKeyWindow : Window
             var dialog = new AppDialog
             {
                 Title                = Strings.Get("SchluesseldateiUeberschreibenTitel"),
-                Symbol               = FluentIcons.Common.Symbol.ReportWarning,
+                Symbol               = FluentIcons.Common.Symbol.Warning,
                 Content              = DialogText.Body(Strings.Format("SchluesseldateiUeberschreibenFrage", file)),
                 PrimaryButtonText    = Strings.Get("Ueberschreiben"),
                 CloseButtonText      = Strings.Get("Abbrechen"),

@@ -18,7 +18,7 @@ using Key = Avalonia.Input.Key;
 
 namespace VelmeVan.App.Views;
 
-public class QuickSearchWindow : Window
+public partial class QuickSearchWindow : Window
 {
     private static QuickSearchWindow? _instance;
 
@@ -468,7 +468,7 @@ public class QuickSearchWindow : Window
         {
             VaultShortcut zielteil = VaultShortcuts.Resolve(
                 e.Key, e.KeyModifiers, ShortcutBindings.Effective(
-                    AppSettingsStore.Current.ShortcutOverrides, editable: true));
+                    AppSettingsStore.Current.ShortcutOverrides, true), false, false);
             if (zielteil == VaultShortcut.NewGroup)
             {
                 _ = NewGroupFromPickerAsync(pickingGroups);
@@ -526,8 +526,8 @@ public class QuickSearchWindow : Window
     {
         return VaultShortcuts.Resolve(
             e.Key, e.KeyModifiers,
-            ShortcutBindings.Effective(AppSettingsStore.Current.ShortcutOverrides, editable: true),
-            hasEntry: Vm?.SelectedHit != null);
+            ShortcutBindings.Effective(AppSettingsStore.Current.ShortcutOverrides, true),
+            hasSelectedEntry: Vm?.SelectedHit != null, isTextInputFocused: false);
     }
 
     // Doppelklick auf eine Trefferzeile löst wie Enter Auto-Type aus.

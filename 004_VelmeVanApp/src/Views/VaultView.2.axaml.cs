@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -11,7 +12,6 @@ using VelmeVan.App.Services;
 using VelmeVan.App.ViewModels;
 using VelmeVan.Secrets;
 using FluentIcons.Common;
-using static VelmeVan.App.Menus.MenuItemFactory;
 
 namespace VelmeVan.App.Views;
 
@@ -103,33 +103,33 @@ public partial class VaultView : UserControl
 		// added either way.
 		bool has = vm.SelectedEntry is not null;
 
-		Handle("BenutzernameKopieren", Symbol.Person, () => vm.CopyUsernameCommand.Execute(null), true, "Ctrl+U");
-		Handle("PasswortKopieren", Symbol.Key, () => vm.CopyPasswordCommand.Execute(null), true, "Ctrl+C");
+		Handle("BenutzernameKopieren", Symbol.Person, () => OnCopyUserName(this, new RoutedEventArgs()), true, "Ctrl+U");
+		Handle("PasswortKopieren", Symbol.Key, () => OnCopyPassword(this, new RoutedEventArgs()), true, "Ctrl+C");
 		// Only OTP is tied to the entry having TOTP; the other copy actions stay enabled and rely
 		// on the command itself.
-		Handle("OTPKopieren", Symbol.Clock, () => vm.CopyOtpCommand.Execute(null),
+		Handle("OTPKopieren", Symbol.Clock, () => OnCopyTotp(this, new RoutedEventArgs()),
 			vm.SelectedEntry?.HasTotp == true, "Ctrl+T");
-		Handle("URLKopieren", Symbol.Link, () => vm.CopyUrlCommand.Execute(null), true);
-		Handle("NotizenKopieren", Symbol.Note, () => vm.CopyNotesCommand.Execute(null), true);
+		Handle("URLKopieren", Symbol.Link, () => CopySelected(r => r.Url, "URL"), true);
+		Handle("NotizenKopieren", Symbol.Note, () => CopySelected(r => r.Notes, "Notizen"), true);
 		flyout.Items.Add(new Separator());
 		Handle("URLOffnen", Symbol.Globe, OpenUrl, !string.IsNullOrWhiteSpace(vm.Editor?.Url));
-		Handle("AutoTypeAusfuhren", Symbol.Keyboard, () => vm.PerformAutoTypeCommand.Execute(null), true);
-		Handle("AutoTypeNurKennwort", Symbol.Key, () => vm.AutoTypePasswordCommand.Execute(null), true);
+		Handle("AutoTypeAusfuhren", Symbol.Keyboard, () => OnAutoType(this, new RoutedEventArgs()), true);
+		Handle("AutoTypeNurKennwort", Symbol.Key, () => OnAutoTypePasswordOnly(this, new RoutedEventArgs()), true);
 		flyout.Items.Add(new Separator());
 		// The restore item and its separator appear only when the view model allows restoring the
 		// selected entry.
 		if (vm.CanRestoreSelectedEntry)
 		{
 			var restore = Item(Strings.Get("EintragWiederherstellen"), Symbol.ArrowUndo);
-			restore.Click += (_, _) => vm.RestoreSelectedEntryCommand.Execute(null);
+			restore.Click += (_, _) => vm.RestoreSelectedEntry();
 			flyout.Items.Add(restore);
 			flyout.Items.Add(new Separator());
 		}
 		var create = Item(Strings.Get("NeuerEintragDialog"), Symbol.Add);
 		create.InputGesture = KeyGesture.Parse("Ctrl+N");
-		create.Click += (_, _) => vm.CreateNewEntryCommand.Execute(null);
+		create.Click += (_, _) => _ = AddEntryAsync();
 		flyout.Items.Add(create);
-		Handle("EintragBearbeitenDialog", Symbol.Edit, () => vm.BeginEditCommand.Execute(null), true, "Ctrl+E");
+		Handle("EintragBearbeitenDialog", Symbol.Edit, () => _ = EditEntryAsync(), true, "Ctrl+E");
 		Handle("EintragDuplizieren", Symbol.Copy, () => vm.DuplicateEntryCommand.Execute(null), true);
 
 		// Ziele zum Verschieben; nur Gruppen, in die der Eintrag verschoben werden kann.
@@ -146,7 +146,7 @@ public partial class VaultView : UserControl
 				// Avalonia reads a single underscore in a header as an access-key marker, so
 				// doubling it shows group paths containing "_" literally.
 				var target = new MenuItem { Header = choice.Path.Replace("_", "__") };
-				target.Click += (_, _) => vm.MoveEntryCommand.Execute(choice.Group);
+				target.Click += (_, _) => vm.MoveEntry(selected.Entry, choice.Group);
 				move.Items.Add(target);
 			}
 			// An empty submenu stays visible but disabled instead of opening with no items.
@@ -157,7 +157,7 @@ public partial class VaultView : UserControl
 		Handle("EintragLoschen", Symbol.Delete, () => vm.DeleteEntryCommand.Execute(null), true);
 
 		flyout.Items.Add(new Separator());
-		Handle("PasswortImKlartextAnzeigen", Symbol.EyeShow, () => vm.RevealPasswordCommand.Execute(null), true);
+		Handle("PasswortImKlartextAnzeigen", Symbol.Eye, () => { if (vm.SelectedEntry is { } r) r.IsPasswordRevealed = !r.IsPasswordRevealed; }, true);
 
 		return flyout;
 
@@ -172,6 +172,19 @@ public partial class VaultView : UserControl
 			item.Click += (_, _) => run();
 			flyout.Items.Add(item);
 		}
+
+		void CopySelected(Func<EntryRowViewModel, string> read, string labelKey)
+		{
+			if (vm.SelectedEntry is { } r)
+				_ = CopyToClipboardWithTimeout(read(r), Strings.Get(labelKey));
+		}
+	}
+
+	/// <summary>Öffnet die URL des markierten Eintrags.</summary>
+	private void OpenUrl()
+	{
+		if (DataContext is VaultViewModel vm)
+			UrlCommands.Open(vm.Editor?.Url);
 	}
 
 	private MenuFlyout BuildColumnMenu(EntryColumnSettings columns)

@@ -195,7 +195,7 @@ public partial class VaultView : UserControl
     private DispatcherTimer CreateChangeSyncTimer()
     {
         var timer = new DispatcherTimer { Interval = ChangeSync.Debounce };
-        timer.Tick += OnChangeSyncTimerTick;
+        timer.Tick += OnChangeSyncTick;
         return timer;
     }
 

@@ -9,7 +9,6 @@ using Avalonia.VisualTree;
 using VelmeVan.App.Localisation;
 using VelmeVan.App.Services;
 using VelmeVan.App.ViewModels;
-using VelmeVan.Core;
 
 /// <summary>Tree, editor and column behaviour of the vault page.</summary>
 public partial class VaultView : UserControl
@@ -106,7 +105,7 @@ public partial class VaultView : UserControl
         if (vm.SelectedGroup is not { } group) return;
         // A confirmation is only asked for when the deletion is permanent. Otherwise the group is
         // deleted straight away.
-        if (vm.SelectedDeletionIsPermanent(log: true) &&
+        if (vm.SelectedDeletionIsPermanent(forGroup: true) &&
             !await ConfirmPermanentDeleteAsync(Strings.Format(
                 "TextGruppeEndgultigLoschen", group.Name)))
             return;
