@@ -90,8 +90,8 @@ public static class AppTray
             QuarantineCommands.CheckOnceAsync(mainWindow);
         }
 
-        // Beim Sperren des Systems alle Datenbanken sperren.
-        InstallSystemLock(mainWindow);
+        // Beim Sperren des Systems alle Datenbanken sperren (nur macOS meldet es).
+        if (OperatingSystem.IsMacOS()) InstallSystemLock(mainWindow);
     }
 
     private static void InstallSystemLock(Window mainWindow)
