@@ -1,6 +1,6 @@
 // Stand-in for KeePassLib (outside code that no registry serves), written from its callers in this tree.
-// PwGroup.SearchEntries: simple (all space-separated terms, "quoted" phrases kept), regular expression
-// and XPath search over the fields SearchParameters selects.
+// PwGroup.SearchEntries: simple (all space-separated terms, "quoted" phrases kept, a leading - excludes),
+// regular expression and XPath search over the fields SearchParameters selects.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -28,8 +28,10 @@ public sealed partial class PwGroup
             return;
         }
 
-        bool ignoreCase = sp.ComparisonMode is StringComparison.CurrentCultureIgnoreCase
+        // Without diacritics matching, case is ignored as well (the search dialog says so).
+        bool ignoreCase = !sp.MatchDiacritics || sp.ComparisonMode is StringComparison.CurrentCultureIgnoreCase
             or StringComparison.InvariantCultureIgnoreCase or StringComparison.OrdinalIgnoreCase;
+        var comparison = ignoreCase ? StringComparison.CurrentCultureIgnoreCase : sp.ComparisonMode;
         string Prep(string s) => sp.MatchDiacritics ? s : StripDiacritics(s);
         Func<PwEntry, bool> hit;
         if (sp.RegularExpression || sp.SearchMode == PwSearchMode.Regular)
@@ -40,14 +42,15 @@ public sealed partial class PwGroup
         }
         else
         {
-            // Every term must occur in some field; without terms every entry matches.
-            var terms = Regex.Matches(sp.SearchString ?? "", "\"([^\"]*)\"|(\\S+)")
-                .Select(m => Prep(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value))
-                .Where(t => t.Length > 0).ToList();
+            // Every term must occur in some field, a -term in none; without terms every entry matches.
+            var terms = Regex.Matches(sp.SearchString ?? "", "(-?)(?:\"([^\"]*)\"|(\\S+))")
+                .Select(m => (Exclude: m.Groups[1].Length > 0,
+                    Text: Prep(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value)))
+                .Where(t => t.Text.Length > 0).ToList();
             hit = e =>
             {
                 var texts = Texts(e, sp).Select(Prep).ToList();
-                return terms.All(t => texts.Any(x => x.Contains(t, sp.ComparisonMode)));
+                return terms.All(t => texts.Any(x => x.Contains(t.Text, comparison)) != t.Exclude);
             };
         }
         foreach (var e in candidates)

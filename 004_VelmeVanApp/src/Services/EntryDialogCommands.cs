@@ -78,6 +78,11 @@ public static class EntryDialogCommands
         var accepted = await ShowAsync(dialog, owner).ConfigureAwait(true);
         if (!accepted)
         {
+            // Cancel discards the draft: the vault's shared editor is rebuilt from the unchanged entry.
+            if (ReferenceEquals(editor, vault.Editor) && vault.SelectedEntry is { } row)
+            {
+                vault.Editor = vault.CreateEditorFor(row.Entry);
+            }
             return false;
         }
         if (saveAfterwards && vault.SaveCommand.CanExecute(null))

@@ -49,7 +49,8 @@ public partial class StartView : UserControl
         if (TopLevel.GetTopLevel(this) is not Window window) return;
         if (window.DataContext is not MainWindowViewModel mainVm) return;
 
-        await DatabaseFileCommands.OpenRecentAsync(window, mainVm, path);
+        // A file that is gone has left the stored list; the page drops its row too.
+        if (!await DatabaseFileCommands.OpenRecentAsync(window, mainVm, path)) mainVm.StartScreen.Refresh();
     }
 
     private async void OnConnectToServer(object? sender, RoutedEventArgs e)

@@ -130,7 +130,7 @@ public partial class VaultView : UserControl
 		create.Click += (_, _) => _ = AddEntryAsync();
 		flyout.Items.Add(create);
 		Handle("EintragBearbeitenDialog", Symbol.Edit, () => _ = EditEntryAsync(), true, "Ctrl+E");
-		Handle("EintragDuplizieren", Symbol.Copy, () => vm.DuplicateEntryCommand.Execute(null), true);
+		Handle("EintragDuplizieren", Symbol.Copy, () => _ = DuplicateEntryAsync(), true);
 
 		// Ziele zum Verschieben; nur Gruppen, in die der Eintrag verschoben werden kann.
 		if (has && vm.SelectedEntry is { } selected)
@@ -154,7 +154,7 @@ public partial class VaultView : UserControl
 			flyout.Items.Add(move);
 		}
 
-		Handle("EintragLoschen", Symbol.Delete, () => vm.DeleteEntryCommand.Execute(null), true);
+		Handle("EintragLoschen", Symbol.Delete, () => _ = DeleteEntryAsync(vm), true);
 
 		flyout.Items.Add(new Separator());
 		Handle("PasswortImKlartextAnzeigen", Symbol.Eye, () => { if (vm.SelectedEntry is { } r) r.IsPasswordRevealed = !r.IsPasswordRevealed; }, true);
