@@ -23,7 +23,7 @@ namespace VelmeVan.Tests;
 /// platform; then the rules these jobs rest on.</summary>
 public sealed class SearchClipboardJobTests
 {
-    /// <summary>One test's world: a shown main window; clipboard and settings put back on Dispose.</summary>
+    /// <summary>One test's world: a shown main window; the settings it changes put back on Dispose.</summary>
     sealed class World : IDisposable
     {
         public readonly MainWindowViewModel Shell = new();
@@ -586,7 +586,7 @@ public sealed class SearchClipboardJobTests
 
         // The pattern ignores length and classes, not the exclusions.
         (vm.NoRepeatingCharacters, vm.UsePattern) = (false, true);
-        Assert.True(System.Text.RegularExpressions.Regex.IsMatch(vm.GeneratedPassword, @"^[A-Z]zzz-[0-9]{4}$"), "DBG " + vm.GeneratedPassword + "|" + vm.Error);
+        Assert.Matches(@"^[A-Z]zzz-[0-9]{4}$", vm.GeneratedPassword);
         vm.ExcludeCharacters = "";
         vm.Pattern = @"uA{3}[xyz]s\-d{2}";
         Assert.Matches(@"^[A-Z][A-Za-z0-9]{3}[xyz][^A-Za-z0-9\s]-[0-9]{2}$", vm.GeneratedPassword);
