@@ -427,11 +427,6 @@ public sealed class EntryJobTests
     [AvaloniaFact]
     public void OpenUrl_FromEditorGoesThroughXdgOpen_RefusedSchemeReported()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "VelmeVan.sln"))) root = Path.GetDirectoryName(root)!;
-        var bin = Path.Combine(root, "stubs", "bin");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.Split(':').Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         using var listener = new HttpListener();
         var port = Random.Shared.Next(20000, 60000);
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");

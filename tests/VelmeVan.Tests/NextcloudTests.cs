@@ -5,6 +5,7 @@ using KeePassLib.Security;
 using VelmeVan.Secrets;
 using VelmeVan.Stubs.SyncServers;
 using VelmeVan.Sync;
+using static VelmeVan.Tests.TestSupport;
 using VelmeVan.Sync.Nextcloud;
 
 namespace VelmeVan.Tests;
@@ -20,11 +21,6 @@ public sealed class NextcloudTests
     /// <summary>The dialog's sign-in: start the flow, open the login page, poll, keep the app password.</summary>
     private static async Task<NextcloudCredentials> SignInAsync(NextcloudStandIn server, NextcloudAccounts accounts)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "VelmeVan.sln"))) root = Path.GetDirectoryName(root)!;
-        var bin = Path.Combine(root, "stubs", "bin");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.Split(':').Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
 
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(Ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(30));
@@ -35,23 +31,6 @@ public sealed class NextcloudTests
         accounts.Save(credentials);
         return credentials;
     }
-
-    private static CompositeKey Key()
-    {
-        var key = new CompositeKey();
-        key.AddUserKey(new KcpPassword("geheim"u8.ToArray()));
-        return key;
-    }
-
-    private static void AddEntry(PwDatabase db, string title)
-    {
-        var entry = new PwEntry(true, true);
-        entry.Strings.Set(PwDefs.TitleField, new ProtectedString(false, title));
-        db.RootGroup.AddEntry(entry, true);
-    }
-
-    private static string[] Titles(PwDatabase db) =>
-        [.. db.RootGroup.GetEntries(true).Select(e => e.Strings.ReadSafe(PwDefs.TitleField)).Order()];
 
     [Fact]
     public async Task LoginFlowKeepsAnAccountThatListsTheFolders()

@@ -4,6 +4,7 @@ using KeePassLib.Security;
 using VelmeVan.Secrets;
 using VelmeVan.Stubs.SyncServers;
 using VelmeVan.Sync;
+using static VelmeVan.Tests.TestSupport;
 using VelmeVan.Sync.OneDrive;
 
 namespace VelmeVan.Tests;
@@ -20,11 +21,6 @@ public sealed class OneDriveTests
 
     private static async Task<MicrosoftAccount> SignInAsync(OneDriveServer server, MicrosoftIdentity? identity = null)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "VelmeVan.sln"))) root = Path.GetDirectoryName(root)!;
-        var bin = Path.Combine(root, "stubs", "bin");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.Split(':').Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
 
         var account = Account(server, identity ?? new MicrosoftIdentity(Guid.NewGuid().ToString(), "common"));
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(Ct);
@@ -35,23 +31,6 @@ public sealed class OneDriveTests
 
     private static async Task<GraphClient> SignedInGraphAsync(OneDriveServer server) =>
         new(Http, await SignInAsync(server), server.GraphUrl);
-
-    private static CompositeKey Key()
-    {
-        var key = new CompositeKey();
-        key.AddUserKey(new KcpPassword("geheim"u8.ToArray()));
-        return key;
-    }
-
-    private static void AddEntry(PwDatabase db, string title)
-    {
-        var entry = new PwEntry(true, true);
-        entry.Strings.Set(PwDefs.TitleField, new ProtectedString(false, title));
-        db.RootGroup.AddEntry(entry, true);
-    }
-
-    private static string[] Titles(PwDatabase db) =>
-        [.. db.RootGroup.GetEntries(true).Select(e => e.Strings.ReadSafe(PwDefs.TitleField)).Order()];
 
     [Fact]
     public async Task SignInSurvivesRestartThroughRefreshToken()

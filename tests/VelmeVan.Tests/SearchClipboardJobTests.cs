@@ -91,12 +91,6 @@ public sealed class SearchClipboardJobTests
     {
         Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Opened.Add(window));
         Control.LoadedEvent.AddClassHandler<MenuItem>((item, _) => ShownItems.Add(item));
-        // The browser for "open URL": the stand-in in stubs/bin, as the README's start command has it.
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "VelmeVan.sln"))) root = Path.GetDirectoryName(root)!;
-        var bin = Path.Combine(root, "stubs", "bin");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.Split(':').Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
     }
 
     static CancellationToken Ct => TestContext.Current.CancellationToken;

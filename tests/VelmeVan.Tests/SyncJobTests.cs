@@ -24,15 +24,6 @@ public sealed class SyncJobTests
 {
     const string Pw = "geheim";
 
-    static SyncJobTests()
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "VelmeVan.sln"))) root = Path.GetDirectoryName(root)!;
-        var bin = Path.Combine(root, "stubs", "bin");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.Split(':').Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-    }
-
     /// <summary>One test's world: both stand-ins, the settings pointed at them (put back on Dispose), a shown main window.</summary>
     sealed class World : IDisposable
     {
