@@ -322,7 +322,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A10_CloseTabWithUnsavedChanges_CancelKeepsIt_SaveWritesAndCloses()
+    public async Task A10_CloseTabWithUnsavedChanges_CancelAndFailedSaveKeepIt_SaveWritesAndCloses()
     {
         using var w = new World();
         var vault = w.NewVault("A.kdbx");
@@ -333,6 +333,22 @@ public sealed class DatabaseJobTests
         await Answer(w.Window, "TitelUngespeicherteAnderungen", "Abbrechen");
         await job;
         Assert.Single(w.Shell.Tabs);
+
+        // A save that fails keeps the tab and its unsaved entry.
+        Directory.Move(w.Dir, w.Dir + ".weg");
+        try
+        {
+            job = w.Window.CloseActiveDatabaseAsync();
+            await Answer(w.Window, "TitelUngespeicherteAnderungen", "Speichern");
+            await job;
+        }
+        finally
+        {
+            Directory.Move(w.Dir + ".weg", w.Dir);
+        }
+        Assert.Single(w.Shell.Tabs);
+        Assert.True(w.Shell.SelectedTab!.IsDirty);
+        Assert.Equal(["Mail"], Titles(vault));
 
         job = w.Window.CloseActiveDatabaseAsync();
         await Answer(w.Window, "TitelUngespeicherteAnderungen", "Speichern");

@@ -294,10 +294,10 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (choice is AppDialogResult.Primary)
+            // A failed save keeps the tab open with its changes.
+            if (choice is AppDialogResult.Primary && !vault.TrySave())
             {
-                // The tab is closed right after this call without awaiting a save result.
-                vault.SaveCommand.Execute(null);
+                return;
             }
         }
 
