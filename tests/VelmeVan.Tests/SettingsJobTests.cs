@@ -7,6 +7,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -313,11 +314,21 @@ public sealed class SettingsJobTests
         using var keep = new Keep();
         var (skin, appearance) = (S.SkinId, S.Appearance);
         var app = Application.Current!;
+        var shell = new MainWindowViewModel();
+        var main = ShownMainWindow(shell);
+        NewVault(shell, keep.Dir);
+        Settle();
+        var vaultRoot = (Panel)main.GetVisualDescendants().OfType<VaultView>().Single().Content!;
         var vm = SettingsViewModel.Load();
         vm.SelectedSkin = SkinManager.Resolve("win11");
+        vm.SelectedAppearance = AppearanceChoice.For("dark");
+        Assert.Equal(ThemeVariant.Dark, app.RequestedThemeVariant);
+        Assert.Equal(Color.Parse("#202020"), ((ISolidColorBrush)vaultRoot.Background!).Color);
         vm.SelectedAppearance = AppearanceChoice.For("light");
         Assert.True(vm.IsAppearanceSelectable);
         Assert.Equal(ThemeVariant.Light, app.RequestedThemeVariant);
+        // The open vault follows at once.
+        Assert.Equal(Color.Parse("#F3F3F3"), ((ISolidColorBrush)vaultRoot.Background!).Color);
         vm.SelectedAppearance = AppearanceChoice.For("dark");
         Assert.Equal(ThemeVariant.Dark, app.RequestedThemeVariant);
 
@@ -331,6 +342,7 @@ public sealed class SettingsJobTests
         Assert.Equal(("win2000", "light"), (OnDisk().SkinId, OnDisk().Appearance));
 
         (vm.SelectedSkin, vm.SelectedAppearance) = (SkinManager.Resolve(skin), AppearanceChoice.For(appearance));
+        main.Close();
     }
 
     [AvaloniaFact]
