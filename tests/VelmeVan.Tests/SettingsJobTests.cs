@@ -479,6 +479,8 @@ public sealed class SettingsJobTests
         Assert.Matches(@"^--- \d{4}-\d\d-\d\d \d\d:\d\d:\d\d \| Oberfläche \| VelmeVan ", added);
         Assert.Contains("kaputt-" + nameof(SettingsJobTests), added);
         Assert.Equal(Strings.Format("FehlerProtokolliert", CrashLog.Path), StatusMessage.Instance.Text);
+        // In the user's folder even where the tests' fresh home had no .local/share before.
+        Assert.StartsWith(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".local", "share", "VelmeVan"), CrashLog.Path);
     }
 
     [AvaloniaFact]

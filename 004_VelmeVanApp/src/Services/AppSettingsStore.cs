@@ -12,10 +12,10 @@ public static partial class AppSettingsStore
     // Nach dem Umzug von PasswordManager zu VelmeVan wird die alte Datei gelesen, falls
     // die neue noch fehlt. Geschrieben wird nur der neue Ort.
     private static readonly string SettingsPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelmeVan", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "VelmeVan", "settings.json");
 
     private static readonly string LegacySettingsPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PasswordManager", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PasswordManager", "settings.json");
 
     // Einmal geladen, danach aus dem Speicher.
     private static readonly Lazy<AppSettings> Cached =

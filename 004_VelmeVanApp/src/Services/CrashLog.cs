@@ -14,7 +14,7 @@ public static class CrashLog
 {
     public static string Path =>
         System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "VelmeVan", "crash.log");
 
     private static bool _installed;

@@ -17,7 +17,7 @@ public static class FlyoutFocusLog
     /// The folder is VelmeVan under the user's application data folder.
     /// </summary>
     public static string Path => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "VelmeVan", "flyout.log");
 
     /// <summary>Appends one timestamped line; failures are swallowed.</summary>

@@ -14,7 +14,7 @@ namespace VelmeVan.App.Services;
 public static class UnsavedRecovery
 {
     public static string DefaultDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "VelmeVan", "unsaved");
 
     public static string PathFor(string databasePath, string directory)
