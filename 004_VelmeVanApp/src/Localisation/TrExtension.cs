@@ -12,6 +12,10 @@ public sealed class TrExtension : MarkupExtension
 {
     public string Key { get; set; } = string.Empty;
 
+    public TrExtension()
+    {
+    }
+
     /// <summary>Lets XAML use the positional form {loc:Tr some.key} (common in this codebase).</summary>
     public TrExtension(string key)
     {
