@@ -36,9 +36,9 @@ public sealed class AppDialog
     /// </summary>
     public string Subtitle
     {
-        // Read-only from outside: the backing field is never assigned here, so the body stays
-        // empty.
+        // Set by callers before ShowAsync; the dialog window reads it for the body text.
         get => subtitle;
+        set => subtitle = value ?? string.Empty;
     }
 
     public object? Content { get; set; }
