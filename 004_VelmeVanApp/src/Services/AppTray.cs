@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform;
+using Avalonia.Threading;
 
 namespace VelmeVan.App.Services;
 
@@ -43,6 +44,9 @@ public static class AppTray
             if (VetoesShutdown(IsQuitting, OperatingSystem.IsWindows(), HasUnsavedChanges()))
             {
                 e.Cancel = true;
+                Dispatcher.UIThread.Post(() => _ = AskThenQuitAsync(
+                    OperatingSystem.IsWindows() ? "TextWindowsBeendetVelmeVan" : "TextVelmeVanWirdBeendet",
+                    OperatingSystem.IsWindows()));
                 return;
             }
 
