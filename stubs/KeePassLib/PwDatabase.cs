@@ -64,14 +64,12 @@ public sealed partial class PwDatabase
         WriteTo(_ioc.Path);
     }
 
-    // Writes the new file and binds the database to it.
-    public void SaveAs(IOConnectionInfo ioConnection, bool overwrite, IStatusLogger? logger)
+    // Writes the new file; when it is the primary location now, the database is bound to it.
+    public void SaveAs(IOConnectionInfo ioConnection, bool isPrimaryNow, IStatusLogger? logger)
     {
         ArgumentNullException.ThrowIfNull(ioConnection);
-        if (!overwrite && File.Exists(ioConnection.Path))
-            throw new IOException("The file exists already: " + ioConnection.Path);
         WriteTo(ioConnection.Path);
-        _ioc = ioConnection;
+        if (isPrimaryNow) _ioc = ioConnection;
     }
 
     // Written beside the target first, so a failed save leaves the old file whole.

@@ -497,9 +497,9 @@ public sealed class DatabaseSession
     {
         if (_db == null)
             throw new InvalidOperationException("No database is open.");
-        // Overwrite is true because the save picker has already asked about replacing an existing
-        // file.
-        _db.SaveAs(IOConnectionInfo.FromPath(path), overwrite: true, null);
+        // True makes the new file the database's primary location, so later saves go there; the
+        // save picker has already asked about replacing an existing file.
+        _db.SaveAs(IOConnectionInfo.FromPath(path), true, null);
         _path = path;
         // The baseline now refers to the new file, so changes to the old file are no longer
         // watched.
