@@ -88,7 +88,7 @@ public static class DatabaseFieldSchema
         {
             // Lookup is by the exact old name; entries that spell it differently are not renamed.
             ProtectedString? value = entry.Strings.Get(oldName);
-            if (value is null)
+            if (value is null || entry.Strings.Get(newName.Trim()) is not null)
                 continue;
             entry.Strings.Remove(oldName);
             // The original ProtectedString is reused, so the protection flag stays as it was.
