@@ -62,7 +62,15 @@ public static class MacFocusSnapshot
     }
 
     [DllImport("/usr/lib/libobjc.A.dylib", EntryPoint = "objc_msgSend")]
-    private static extern Rect SendRect(nint receiver, nint selector);
+    private static extern Rect SendRectDirect(nint receiver, nint selector);
+
+    [DllImport("/usr/lib/libobjc.A.dylib", EntryPoint = "objc_msgSend_stret")]
+    private static extern Rect SendRectStret(nint receiver, nint selector);
+
+    private static Rect SendRect(nint receiver, nint selector) =>
+        RuntimeInformation.ProcessArchitecture == Architecture.X64
+            ? SendRectStret(receiver, selector)
+            : SendRectDirect(receiver, selector);
 
     [DllImport("/System/Library/Frameworks/ApplicationServices.framework/ApplicationServices",
                EntryPoint = "AXUIElementCreateSystemWide")]
