@@ -17,9 +17,11 @@ namespace VelmeVan.App.Services;
 public static class UpdateCommands
 {
     /// <summary>
-    /// All manifest lookups in this class use this fixed runtime identifier.
+    /// All manifest lookups use the runtime identifier of the running platform.
     /// </summary>
-    private const string RuntimeIdentifier = "osx-arm64";
+    internal static readonly string RuntimeIdentifier =
+        (OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : "linux") + "-"
+        + System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
 
     /// <summary>
     /// Die Prüfung beim Start, wenn sie eingeschaltet ist und der Zeitabstand verstrichen ist

@@ -77,8 +77,8 @@ public static class UpdateFeed
         // never parsed.
         if (!UpdateSignature.Verify(raw, sig))
             return (null, Strings.Get("FehlerSignatur"));
-        // Parsing selects the osx-arm64 entry; a null result carries its reason in problem.
-        var manifest = UpdateManifest.Parse(raw, "osx-arm64", out var problem);
+        // Parsing selects the running platform's entry; a null result carries its reason in problem.
+        var manifest = UpdateManifest.Parse(raw, UpdateCommands.RuntimeIdentifier, out var problem);
         return manifest is null ? (null, problem) : (manifest, string.Empty);
     }
 
