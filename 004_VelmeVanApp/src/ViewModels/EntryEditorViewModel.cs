@@ -205,9 +205,9 @@ namespace VelmeVan.App.ViewModels
 
         private void LoadCustomFields()
         {
-            // Schema fields are matched by name ignoring case in the current culture, so a stored
-            // "pin" is not listed again beside a schema field "PIN".
-            var known = new HashSet<string>(System.StringComparer.CurrentCultureIgnoreCase);
+            // Schema fields are matched by exact name, so a stored field is not listed again beside
+            // the schema field of the same name.
+            var known = new HashSet<string>(System.StringComparer.Ordinal);
             foreach (var definition in _schema)
             {
                 known.Add(definition.Name);
@@ -277,6 +277,8 @@ namespace VelmeVan.App.ViewModels
         
         public bool HasAttachments => Attachments.Count > 0;
 
+        private readonly List<string> _removedAttachments = new();
+
         private void LoadAttachments()
         {
             foreach (var binary in _entry.Binaries)
@@ -307,7 +309,7 @@ namespace VelmeVan.App.ViewModels
                 return;
             }
 
-            _entry.Binaries.Remove(attachment.Name);
+            _removedAttachments.Add(attachment.Name);
             Attachments.Remove(attachment);
             IsDirty = true;
             OnPropertyChanged(nameof(HasAttachments));
@@ -573,6 +575,24 @@ namespace VelmeVan.App.ViewModels
             PasswordRepeat = Password;
             Url = _entry.Strings.ReadSafe(PwDefs.UrlField);
             Notes = _entry.Strings.ReadSafe(PwDefs.NotesField);
+            Tags = StrUtil.TagsToString(_entry.Tags, true);
+            IconId = _entry.IconId;
+            IsAutoTypeDisabled = !_entry.AutoType.Enabled;
+            AutoTypeSequenceInput = _entry.AutoType.DefaultSequence;
+
+            _pendingTotp = null;
+            _totpChange = TotpChange.None;
+            _totp = TotpFieldCodec.TryRead(_entry);
+            HasTotp = _totp is not null;
+            TotpCode = string.Empty;
+            IsTotpSecretVisible = false;
+            if (_totp is not null)
+            {
+                RefreshTotpDisplay();
+            }
+
+            OnPropertyChanged(nameof(TotpSecretText));
+            OnPropertyChanged(nameof(TotpSecret));
 
             IsExpires = _entry.Expires;
             // When the restored entry has no expiry the previous picker date is kept.
@@ -585,6 +605,7 @@ namespace VelmeVan.App.ViewModels
             LoadCustomFields();
             AutoTypeAssociations.Clear();
             LoadAutoTypeAssociations();
+            _removedAttachments.Clear();
             Attachments.Clear();
             LoadAttachments();
             LoadHistory();
@@ -618,6 +639,12 @@ namespace VelmeVan.App.ViewModels
             // The backup is taken before any field is written, so the history snapshot holds the
             // entry as it was before this save.
             _entry.CreateBackup(_database);
+            foreach (var removed in _removedAttachments)
+            {
+                _entry.Binaries.Remove(removed);
+            }
+
+            _removedAttachments.Clear();
 
             // Without a database the library defaults for memory protection apply.
             var memory = _database?.MemoryProtection ?? new MemoryProtectionConfig();
