@@ -168,8 +168,9 @@ public sealed partial class SyncTargetViewModel : ObservableObject
 
     public async Task GoUpAsync(CancellationToken cancellationToken = default)
     {
-        // Empty trail means already at the storage start; nothing to go up to.
-        if (_trail.Count == 0)
+        // Empty trail, or only a share's start folder left, means already at the storage start;
+        // nothing to go up to.
+        if (_trail.Count == 0 || (_trail.Count == 1 && SelectedStorage?.StartItemId is not null))
         {
             return;
         }
@@ -245,8 +246,9 @@ public sealed partial class SyncTargetViewModel : ObservableObject
         var items = await _graph.ListChildrenAsync(DriveId!, CurrentFolderId, cancellationToken).ConfigureAwait(true);
 
         Items.Clear();
-        // The parent link is shown whenever there is a trail, including at a share's start folder.
-        if (_trail.Count > 0)
+        // The parent link is shown whenever GoUp has somewhere to go, so not at a share's start
+        // folder.
+        if (_trail.Count > (SelectedStorage?.StartItemId is null ? 0 : 1))
         {
             Items.Add(new SyncBrowserItem { Name = "…", IsParentLink = true });
         }
