@@ -63,13 +63,13 @@ namespace VelmeVan.App.Views
                 }.ShowAsync(this);
                 return;
             }
-            // Accepted is set and the window closes with true even when ApplyCommand reports it
-            // cannot execute, so a caller checking only the result cannot tell whether the changes
-            // were applied.
-            if (_editor.ApplyCommand.CanExecute(null))
+            // When ApplyCommand reports it cannot execute, the dialog stays open and Accepted stays
+            // false, so a result of true always means the changes were applied.
+            if (!_editor.ApplyCommand.CanExecute(null))
             {
-                _editor.ApplyCommand.Execute(null);
+                return;
             }
+            _editor.ApplyCommand.Execute(null);
             Accepted = true;
             Close(true);
         }
