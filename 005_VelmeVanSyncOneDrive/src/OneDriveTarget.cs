@@ -50,14 +50,21 @@ public sealed record OneDriveTarget(string DriveId, string ParentItemId, string 
         // The extra 8 characters of capacity leave room for a few escapes before the builder has
         // to grow.
         var sb = new System.Text.StringBuilder(name.Length + 8);
-        foreach (char c in name)
+        for (int i = 0; i < name.Length; i++)
         {
+            char c = name[i];
+            if (char.IsHighSurrogate(c) && i + 1 < name.Length && char.IsLowSurrogate(name[i + 1]))
+            {
+                sb.Append(Uri.EscapeDataString(name.Substring(i, 2)));
+                i++;
+                continue;
+            }
             // char.IsLetterOrDigit accepts any Unicode letter, so such letters are kept verbatim
             // rather than percent-encoded.
             bool safe = char.IsLetterOrDigit(c)
                 || c switch { ' ' => true, '-' or '.' or '_' or '~' => true, _ => false };
-            // Escaping a single char means a lone surrogate half is passed to Uri.EscapeDataString
-            // on its own.
+            // A surrogate pair is escaped together above, so only an unpaired surrogate half
+            // reaches Uri.EscapeDataString on its own here.
             if (safe) sb.Append(c == ' ' ? "%20" : c.ToString());
             else sb.Append(Uri.EscapeDataString(c.ToString()));
         }
