@@ -35,6 +35,8 @@ public sealed class MicrosoftAccount
     /// </summary>
     private bool? _signedIn;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly object _signOutLock = new();
+    private int _signOutCount;
 
     /// <param name="loginUrl">Adresse des Anmeldedienstes; leer = <c>https://login.microsoftonline.com</c>.</param>
     public MicrosoftAccount(MicrosoftIdentity identity, ISecretStore secrets, HttpClient http, string? loginUrl = null)
@@ -86,6 +88,7 @@ public sealed class MicrosoftAccount
                 return _accessToken;
 
             // A store read failure arrives here already wrapped as SignInRequiredException.
+            var signOuts = Volatile.Read(ref _signOutCount);
             var refreshToken = ReadRefreshToken();
             if (string.IsNullOrEmpty(refreshToken))
                 throw new SignInRequiredException("Es ist kein Microsoft-Konto angemeldet.", inner: null);
@@ -106,7 +109,12 @@ public sealed class MicrosoftAccount
             }
             // Accept runs inside the gate, so a concurrent SignInAsync cannot interleave its own
             // Accept with this one.
-            Accept(token);
+            lock (_signOutLock)
+            {
+                if (signOuts != _signOutCount)
+                    throw new SignInRequiredException("Es ist kein Microsoft-Konto angemeldet.", inner: null);
+                Accept(token);
+            }
             return _accessToken!;
         }
         finally
@@ -183,15 +191,19 @@ public sealed class MicrosoftAccount
     /// </summary>
     public void SignOut()
     {
-        // SignOut does not take the gate. A refresh already running can still call Accept
-        // afterwards and store a new refresh token.
-        _accessToken = null;
-        _accessTokenExpiresUtc = default;
-        _signedIn = false;
-        // A failed delete is swallowed. The in-memory state is already signed out, but the stored
-        // secret may remain and be read again after a restart.
-        try { _secrets.Delete(_identity.SecretKey); }
-        catch (SecretStoreException) { }
+        // SignOut does not take the gate. A refresh already running discards its result instead
+        // of storing it.
+        lock (_signOutLock)
+        {
+            _signOutCount++;
+            _accessToken = null;
+            _accessTokenExpiresUtc = default;
+            _signedIn = false;
+            // A failed delete is swallowed. The in-memory state is already signed out, but the stored
+            // secret may remain and be read again after a restart.
+            try { _secrets.Delete(_identity.SecretKey); }
+            catch (SecretStoreException) { }
+        }
     }
 
     private string? ReadRefreshToken()
