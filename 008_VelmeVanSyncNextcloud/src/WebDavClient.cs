@@ -92,7 +92,7 @@ public sealed partial class WebDavClient
         Uri uri = await UriForAsync(relativeFolder, folder: true, cancellationToken).ConfigureAwait(false);
         XDocument? doc = await PropfindAsync(uri, "1", ItemProps, cancellationToken).ConfigureAwait(false)
             ?? throw new SyncException("Den Ordner „" + relativeFolder + "“ gibt es in Nextcloud nicht.", null);
-        /* The folder's own entry is skipped, compared by its percent-encoded path. */
+        /* The folder's own entry is skipped, compared by its decoded path. */
         string self = uri.AbsolutePath.TrimEnd('/');
         // The folder path is trimmed so children get paths like "a/b/x" without leading or
         // trailing slashes.
@@ -214,9 +214,10 @@ public sealed partial class WebDavClient
             string hrefPath = href.Contains("://", StringComparison.Ordinal)
                 ? new Uri(href).AbsolutePath
                 : href;
-            // Compared by exact string because both sides stay percent-encoded; decoding either
-            // side first would make the folder's own entry slip through as a child.
-            if (skipHref is not null && string.Equals(hrefPath.TrimEnd('/'), skipHref, StringComparison.Ordinal))
+            // Both sides are decoded before comparing, because the server may escape characters
+            // differently (or in lowercase hex) than the requested URI did.
+            if (skipHref is not null && string.Equals(Uri.UnescapeDataString(hrefPath.TrimEnd('/')),
+                    Uri.UnescapeDataString(skipHref), StringComparison.Ordinal))
                 continue;
 
             // The name is decoded only after the href is split, so an encoded slash inside a name
