@@ -52,7 +52,15 @@ public static class MacPointer
     private static extern Point SendPoint(nint receiver, nint selector);
 
     [DllImport("/usr/lib/libobjc.A.dylib", EntryPoint = "objc_msgSend")]
-    private static extern Rect SendRect(nint receiver, nint selector);
+    private static extern Rect SendRectDirect(nint receiver, nint selector);
+
+    [DllImport("/usr/lib/libobjc.A.dylib", EntryPoint = "objc_msgSend_stret")]
+    private static extern Rect SendRectStret(nint receiver, nint selector);
+
+    private static Rect SendRect(nint receiver, nint selector) =>
+        RuntimeInformation.ProcessArchitecture == Architecture.X64
+            ? SendRectStret(receiver, selector)
+            : SendRectDirect(receiver, selector);
 
     /// <summary>
     /// Wo der Mauszeiger steht, oder null, wenn sich das nicht lesen lässt (auch außerhalb von macOS).
