@@ -166,6 +166,7 @@ public sealed class EntryJobTests
         var edit = EntryDialogCommands.EditAsync(window, vault);
         var dialog = Owned<EditEntryWindow>(window);
         ((EntryEditorViewModel)dialog.DataContext!).UserName = "bert";
+        ((EntryEditorViewModel)dialog.DataContext!).Tags = "Arbeit";
         Click(ButtonOf(dialog, "OK"));
         Assert.True(await edit);
         var entry = vault.SelectedEntry!.Entry;
@@ -178,6 +179,7 @@ public sealed class EntryJobTests
         Select(dialog, 3);
         Click(dialog.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is HistoryEntryViewModel));
         Assert.Equal("anna", entry.Strings.ReadSafe(PwDefs.UserNameField));
+        Assert.Empty(((EntryEditorViewModel)dialog.DataContext!).Tags);
         Assert.Equal(before + 2, entry.History.UCount);
         Assert.Equal("bert", entry.History.GetAt(entry.History.UCount - 1).Strings.ReadSafe(PwDefs.UserNameField));
         Click(ButtonOf(dialog, "Abbrechen"));
@@ -307,6 +309,7 @@ public sealed class EntryJobTests
         editor.ApplyCommand.Execute(null);
         var entry = vault.SelectedEntry!.Entry;
         Assert.Equal(["a.txt"], entry.Binaries.Select(b => b.Key));
+        Assert.Contains("a (2).txt", entry.History.GetAt(entry.History.UCount - 1).Binaries.Select(b => b.Key));
         Assert.True(vault.Editor!.HasAttachments);
         window.Close();
     }
@@ -332,6 +335,14 @@ public sealed class EntryJobTests
         field.Value = "1234";
         vault.Editor.ApplyCommand.Execute(null);
 
+        // A stored "pin" is its own field beside the schema's "PIN" and outlives a save.
+        var bank = vault.Entries.First(e => e.Title == "Bank").Entry;
+        bank.Strings.Set("pin", new ProtectedString(false, "0000"));
+        vault.SelectedEntry = vault.Entries.First(e => e.Title == "Bank");
+        vault.Editor!.Notes = "Filiale";
+        vault.Editor.ApplyCommand.Execute(null);
+        Assert.Equal("0000", bank.Strings.ReadSafe("pin"));
+
         // The column header's menu lists the field; ticking it adds a column showing the value.
         var header = Grid(view).GetVisualDescendants().OfType<DataGridColumnHeader>().First(h => h.IsVisible);
         try
@@ -343,11 +354,14 @@ public sealed class EntryJobTests
             var column = Grid(view).Columns.Single(c => Equals(c.Header, "PIN"));
             Assert.Equal("1234", vault.Entries[0]["PIN"]);
 
+            bank.Strings.Set("PIN", new ProtectedString(false, "5678"));
+            bank.Strings.Set("Code", new ProtectedString(false, "alt"));
             schema = new FieldSchemaViewModel(vault);
             schema.Fields[0].EditedName = "Code";
             schema.RenameCommand.Execute(schema.Fields[0]);
             var mail = vault.Entries.First(e => e.Title == "Mail").Entry;
             Assert.Equal("1234", mail.Strings.ReadSafe("Code"));
+            Assert.Equal(("5678", "alt"), (bank.Strings.ReadSafe("PIN"), bank.Strings.ReadSafe("Code")));
             Assert.Null(mail.Strings.Get("PIN"));
             Assert.Equal(Strings.Format("FeldUmbenannt", "PIN", "Code", 1), schema.Message);
 

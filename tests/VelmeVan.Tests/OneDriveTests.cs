@@ -97,6 +97,10 @@ public sealed class OneDriveTests
         Assert.Equal(SyncStatus.Merged, pulled.Status);
         Assert.Equal(["Bank", "Mail", "Shop"], Titles(local));
         Assert.Equal(pulled.RemoteVersion, (await graph.GetItemAsync(target, Ct))?.ETag);
+
+        var emoji = new OneDriveTarget(server.MyDriveId, "root", "Tresor 🔑.kdbx");
+        await new SyncEngine(new OneDriveProvider(graph, emoji, true)).SyncAsync(local, key, null, true, Save, Ct);
+        Assert.Contains(await graph.ListChildrenAsync(server.MyDriveId, null, Ct), i => i.Name == emoji.FileName);
     }
 
     [Fact]

@@ -209,6 +209,8 @@ public sealed class SyncJobTests
         vm.ShareUrl = $"{w.OneDrive.BaseUrl}/web/{w.OneDrive.MyDriveId}/Tresore";
         await vm.OpenShareAsync(Ct);
         Assert.Null(vm.Error);
+        Assert.DoesNotContain(vm.Items, i => i.IsParentLink);
+        await vm.GoUpAsync(Ct);
         Assert.Equal((w.OneDrive.MyDriveId, folder), (vm.DriveId, vm.CurrentFolderId));
         vm.FileName = "Haus Familie";
         Click(dialog, Strings.Get("Verknupfen"));
