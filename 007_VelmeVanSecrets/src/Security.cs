@@ -208,15 +208,15 @@ public sealed partial class MacBiometricGate : IBiometricGate
 
                 // Owned by the context; it is copied out before the context is released in
                 // finally.
-                var NsData = Send(context, sel_registerName("evaluatedPolicyDomainState"));
-                if (NsData == IntPtr.Zero) return null;
+                var domainState = Send(context, sel_registerName("evaluatedPolicyDomainState"));
+                if (domainState == IntPtr.Zero) return null;
 
                 // The length selector returns NSUInteger; an empty state is reported as null, not
                 // as an empty array.
-                var length = (nint)SendCount(NsData, sel_registerName("length"));
+                var length = (nint)SendCount(domainState, sel_registerName("length"));
                 if (length <= 0) return null;
 
-                var bytes = Send(NsData, sel_registerName("bytes"));
+                var bytes = Send(domainState, sel_registerName("bytes"));
                 if (bytes == IntPtr.Zero) return null;
 
                 // Copied into managed memory because the NSData's bytes die with the context.
@@ -361,10 +361,10 @@ public sealed partial class MacBiometricGate : IBiometricGate
         if (dlopen("/System/Library/Frameworks/LocalAuthentication.framework/LocalAuthentication",
             RtldLazy) == IntPtr.Zero) return IntPtr.Zero;
 
-        var context = objc_getClass("LAContext");
-        if (context == IntPtr.Zero) return IntPtr.Zero;
+        var contextClass = objc_getClass("LAContext");
+        if (contextClass == IntPtr.Zero) return IntPtr.Zero;
 
-        var allocated = Send(context, sel_registerName("alloc"));
+        var allocated = Send(contextClass, sel_registerName("alloc"));
         if (allocated == IntPtr.Zero) return IntPtr.Zero;
 
         // alloc+init returns a +1 reference; every caller must pair it with Release.

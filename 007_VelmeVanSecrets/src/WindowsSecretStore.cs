@@ -185,8 +185,8 @@ public sealed class WindowsSecretStore : ISecretStore
             const string desc = "VelmeVan";
             // Only sealing passes a description; unsealing passes 0 and asks for none back.
             var ok = protect
-                ? CryptProtectData(ref dataIn, desc, ref dataEntropy, 0, 0, UiForbidden, out var sealed_)
-                : CryptUnprotectData(ref dataIn, 0, ref dataEntropy, 0, 0, UiForbidden, out sealed_);
+                ? CryptProtectData(ref dataIn, desc, ref dataEntropy, 0, 0, UiForbidden, out var dataOut)
+                : CryptUnprotectData(ref dataIn, 0, ref dataEntropy, 0, 0, UiForbidden, out dataOut);
             if (!ok)
             {
                 // The error is only reliable because the imports set SetLastError = true. It must
@@ -201,11 +201,11 @@ public sealed class WindowsSecretStore : ISecretStore
             {
                 // DPAPI allocates the output itself. It is copied to managed memory first and then
                 // released with LocalFree, only after success.
-                var output = new byte[sealed_.Size];
-                Marshal.Copy(sealed_.Data, output, 0, sealed_.Size);
+                var output = new byte[dataOut.Size];
+                Marshal.Copy(dataOut.Data, output, 0, dataOut.Size);
                 return output;
             }
-            finally { LocalFree(sealed_.Data); }
+            finally { LocalFree(dataOut.Data); }
         }
         finally { pinIn.Free(); pinEntropy.Free(); }
     }

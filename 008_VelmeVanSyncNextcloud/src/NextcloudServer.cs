@@ -7,7 +7,7 @@ namespace VelmeVan.Sync.Nextcloud;
 /// </summary>
 public static class NextcloudServer
 {
-    private static readonly string[] _PrefixesToStrip =
+    private static readonly string[] PathMarkers =
     {
         "/index.php", "/remote.php", "/apps/", "/login",
     };
@@ -36,7 +36,7 @@ public static class NextcloudServer
         var path = uri.AbsolutePath;
         // Each marker cuts the path at its first occurrence, so "/nc/index.php/apps/files" becomes
         // "/nc" and the sub-folder install survives.
-        foreach (var marker in _PrefixesToStrip)
+        foreach (var marker in PathMarkers)
         {
             var index = path.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
             if (index >= 0)

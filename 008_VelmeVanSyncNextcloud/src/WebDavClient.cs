@@ -43,8 +43,8 @@ public sealed partial class WebDavClient
         // asks the server again.
         if (_userId is not null)
             return _userId;
-        string answer = "<?xml version=\"1.0\"?><d:propfind xmlns:d=\"DAV:\"><d:prop><d:current-user-principal/></d:prop></d:propfind>";
-        XDocument doc = await PropfindAsync(new Uri(ServerBase + "/remote.php/dav/"), "0", answer,
+        string principalQuery = "<?xml version=\"1.0\"?><d:propfind xmlns:d=\"DAV:\"><d:prop><d:current-user-principal/></d:prop></d:propfind>";
+        XDocument doc = await PropfindAsync(new Uri(ServerBase + "/remote.php/dav/"), "0", principalQuery,
                 cancellationToken).ConfigureAwait(false)
             ?? throw new SyncException("Nextcloud hat das Benutzerkonto nicht genannt.", null);
         string? href = doc.Descendants(Dav + "current-user-principal").Elements(Dav + "href")

@@ -21,17 +21,17 @@ public static class HotkeyConflicts
     {
         // The order decides which clash is reported when a combination matches both kinds. A
         // system-wide hotkey wins over an in-window shortcut.
-        foreach (var (id, label, gesture0) in systemWide)
+        foreach (var (id, label, otherGesture) in systemWide)
         {
             // Skipping the hotkey being edited keeps it from clashing with its own current binding
             // when the same combination is entered again.
             if (id == self) { continue; }
-            if (ShortcutBindings.Equal(gesture0, gesture)) { return new HotkeyClash(label, HotkeyScope.SystemWide); }
+            if (ShortcutBindings.Equal(otherGesture, gesture)) { return new HotkeyClash(label, HotkeyScope.SystemWide); }
         }
         // In-window shortcuts are reached only when no other system-wide hotkey matches.
-        foreach (var (shortcut, shortcutged) in inWindow)
+        foreach (var (shortcut, shortcutGesture) in inWindow)
         {
-            if (ShortcutBindings.Equal(shortcutged, gesture))
+            if (ShortcutBindings.Equal(shortcutGesture, gesture))
             {
                 return new HotkeyClash(ShortcutBindings.Label(shortcut), HotkeyScope.InWindow);
             }
@@ -46,9 +46,9 @@ public static class HotkeyConflicts
     {
         // Only system-wide hotkeys are checked, so two in-window shortcuts that share a
         // combination are not reported here.
-        foreach (var (_, label, gesture0) in systemWide)
+        foreach (var (_, label, otherGesture) in systemWide)
         {
-            if (ShortcutBindings.Equal(gesture0, gesture)) { return new HotkeyClash(label, HotkeyScope.SystemWide); }
+            if (ShortcutBindings.Equal(otherGesture, gesture)) { return new HotkeyClash(label, HotkeyScope.SystemWide); }
         }
         return null;
     }
@@ -62,9 +62,9 @@ public static class HotkeyConflicts
         // overlaps stay unreported until this one is resolved.
         foreach (var (_, label, gesture) in systemWide)
         {
-            foreach (var (shortcut, shortcutged) in inWindow)
+            foreach (var (shortcut, shortcutGesture) in inWindow)
             {
-                if (!ShortcutBindings.Equal(shortcutged, gesture)) { continue; }
+                if (!ShortcutBindings.Equal(shortcutGesture, gesture)) { continue; }
                 // The reported gesture is the system-wide one, which the check above has shown
                 // equal to the in-window one.
                 return new HotkeyOverlap(label, ShortcutBindings.Label(shortcut), gesture);
