@@ -213,7 +213,7 @@ public sealed partial class MacBiometricGate : IBiometricGate
 
                 // The length selector returns NSUInteger; an empty state is reported as null, not
                 // as an empty array.
-                var length = (nint)SendCount(domainState, sel_registerName("length"));
+                var length = SendCount(domainState, sel_registerName("length"));
                 if (length <= 0) return null;
 
                 var bytes = Send(domainState, sel_registerName("bytes"));
@@ -386,8 +386,7 @@ public sealed partial class MacBiometricGate : IBiometricGate
         var utf8 = Marshal.StringToCoTaskMemUTF8(value);
         try
         {
-            var NsString = objc_getClass("NSString");
-            return Send(NsString, sel_registerName("stringWithUTF8String:"), utf8);
+            return Send(objc_getClass("NSString"), sel_registerName("stringWithUTF8String:"), utf8);
         }
         finally
         {

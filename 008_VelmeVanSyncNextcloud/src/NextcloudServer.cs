@@ -27,10 +27,9 @@ public static class NextcloudServer
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri))
             throw new SyncException($"„{input}“ ist keine gültige Adresse.");
 
-        var local = uri.IsLoopback;
         // Plain http is let through only for a loopback host, where the app password never leaves
         // the machine.
-        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && local))
+        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
             throw new SyncException("Nextcloud nur über https: über http ginge das App-Passwort unverschlüsselt durchs Netz.");
 
         var path = uri.AbsolutePath;

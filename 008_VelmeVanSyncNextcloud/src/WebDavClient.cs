@@ -238,12 +238,12 @@ public sealed partial class WebDavClient
             string? etag = prop.Element(Dav + "getetag")?.Value;
             // A bare server ETag gets its quotes here so it matches the form ETagOf returns, and
             // an If-Match built from a listed item compares equal to one read from a download.
-            string? ownEtag = string.IsNullOrEmpty(etag) ? null : Quote(etag);
+            string? quotedEtag = Quote(etag);
             yield return new DavItem(
                 Name: name,
                 RelativePath: parentRelative.Length == 0 ? name : parentRelative + "/" + name,
                 IsFolder: isFolder,
-                ETag: ownEtag,
+                ETag: quotedEtag,
                 Size: long.TryParse(prop.Element(Dav + "getcontentlength")?.Value,
                     NumberStyles.Integer, CultureInfo.InvariantCulture, out long len) ? len : 0,
                 Modified: DateTimeOffset.TryParse(prop.Element(Dav + "getlastmodified")?.Value,

@@ -153,7 +153,7 @@ public static class AppTray
         // began.
         if (_asking || IsQuitting) return;
 
-        if (HasUnsavedChanges() is {} hasChanges && hasChanges
+        if (HasUnsavedChanges()
             && _mainWindow?.DataContext is ViewModels.MainWindowViewModel main)
         {
             _asking = true;
