@@ -147,7 +147,7 @@ public sealed class DatabaseJobTests
     // ---- the jobs ----
 
     [AvaloniaFact]
-    public void A1_CreateDatabase_WithPasswordAndNewKeyFile_TabOpens_SavedFileNeedsBoth()
+    public void CreateDatabase_WithPasswordAndNewKeyFile_TabOpens_SavedFileNeedsBoth()
     {
         using var w = new World();
         var key = KeyFile(w);
@@ -165,7 +165,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A2_OpenDatabase_PromptHasTheRememberedKeyFile_WrongPasswordReportedAsSuch()
+    public async Task OpenDatabase_PromptHasTheRememberedKeyFile_WrongPasswordReportedAsSuch()
     {
         using var w = new World();
         var key = KeyFile(w);
@@ -187,7 +187,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A3_OpenRecentFromTheStartPage_VanishedFileLeavesTheList_OpenedOneComesFirst()
+    public async Task OpenRecentFromTheStartPage_VanishedFileLeavesTheList_OpenedOneComesFirst()
     {
         using var w = new World();
         w.NewVault("A.kdbx", null, "Mail");
@@ -215,7 +215,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A4_StartUp_ReopensTheLastDatabase()
+    public async Task StartUp_ReopensTheLastDatabase()
     {
         using var w = new World(show: false);
         w.NewVault("Zuletzt.kdbx", null, "Mail");
@@ -230,7 +230,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public void A5_Tabs_EachKeepsItsGroupAndEntries_WhenSwitchingBackAndForth()
+    public void Tabs_EachKeepsItsGroupAndEntries_WhenSwitchingBackAndForth()
     {
         using var w = new World();
         var a = w.NewVault("A.kdbx", null, "Mail");
@@ -251,7 +251,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public void A6_Save_TakesInWhatChangedOnDiskFirst()
+    public void Save_TakesInWhatChangedOnDiskFirst()
     {
         using var w = new World();
         var vault = w.NewVault("A.kdbx", null, "Mail");
@@ -271,7 +271,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public void A7_SaveAs_WritesTheNewFile_AndMovesWhatWasRememberedForTheOldPath()
+    public void SaveAs_WritesTheNewFile_AndMovesWhatWasRememberedForTheOldPath()
     {
         using var w = new World();
         var key = KeyFile(w);
@@ -290,7 +290,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public void A8_Merge_BringsTheOtherFilesEntries_UnsavedUntilSave()
+    public void Merge_BringsTheOtherFilesEntries_UnsavedUntilSave()
     {
         using var w = new World();
         w.NewVault("A.kdbx", null, "Mail");
@@ -306,7 +306,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A9_ChangeSavedElsewhere_AppearsInTheOpenVaultByItself()
+    public async Task ChangeSavedElsewhere_AppearsInTheOpenVaultByItself()
     {
         using var w = new World();
         var vault = w.NewVault("A.kdbx", null, "Mail");
@@ -322,7 +322,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A10_CloseTabWithUnsavedChanges_CancelAndFailedSaveKeepIt_SaveWritesAndCloses()
+    public async Task CloseTabWithUnsavedChanges_CancelAndFailedSaveKeepIt_SaveWritesAndCloses()
     {
         using var w = new World();
         var vault = w.NewVault("A.kdbx");
@@ -360,7 +360,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public void A11_LockByHand_SavesFirst_ThenShowsTheLockedCard()
+    public void LockByHand_SavesFirst_ThenShowsTheLockedCard()
     {
         using var w = new World();
         var vault = w.NewVault("A.kdbx");
@@ -375,7 +375,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public void A12_IdleLock_WhenSavingFails_KeepsAnEncryptedCopy_MergedBackOnUnlock()
+    public void IdleLock_WhenSavingFails_KeepsAnEncryptedCopy_MergedBackOnUnlock()
     {
         using var w = new World();
         var vault = w.NewVault("A.kdbx", null, "Mail");
@@ -403,7 +403,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A14_Unlock_WrongPasswordInRed_ThenPasswordWithRememberedKeyFileOpens()
+    public async Task Unlock_WrongPasswordInRed_ThenPasswordWithRememberedKeyFileOpens()
     {
         using var w = new World();
         var key = KeyFile(w);
@@ -428,7 +428,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A15_DatabaseSettings_OkAppliesEveryField_SavedInTheFile()
+    public async Task DatabaseSettings_OkAppliesEveryField_SavedInTheFile()
     {
         using var w = new World();
         var vault = w.NewVault("A.kdbx");
@@ -452,7 +452,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A16_ChangeMasterKey_FromDatabaseSettings_OldKeyNoLongerOpensAfterSave()
+    public async Task ChangeMasterKey_FromDatabaseSettings_OldKeyNoLongerOpensAfterSave()
     {
         using var w = new World();
         var key = KeyFile(w);
@@ -481,7 +481,7 @@ public sealed class DatabaseJobTests
     }
 
     [AvaloniaFact]
-    public async Task A17_MasterKeyWindow_NeedsPasswordOrKeyFile_ClearedKeyFileGone_KeyFileAloneIsAKey()
+    public async Task MasterKeyWindow_NeedsPasswordOrKeyFile_ClearedKeyFileGone_KeyFileAloneIsAKey()
     {
         using var w = new World();
         var key = KeyFile(w);

@@ -151,10 +151,10 @@ public sealed class SearchClipboardJobTests
 
     static string[] Titles(VaultViewModel vault) => [.. vault.Entries.Select(e => e.Title).Order()];
 
-    // ----- C: search -----
+    // ----- search -----
 
     [AvaloniaFact]
-    public void C1_SearchBox_FiltersTheList_WithGroupColumn_AndClears()
+    public void SearchBox_FiltersTheList_WithGroupColumn_AndClears()
     {
         using var w = new World();
         var vault = w.Open("Suche.kdbx", ("Bank", "anna", "https://bank.example", "Kontonummer"),
@@ -182,7 +182,7 @@ public sealed class SearchClipboardJobTests
     }
 
     [AvaloniaFact]
-    public async Task C2_AdvancedSearchWindow_AppliesItsOptions_AndRefusesABadPattern()
+    public async Task AdvancedSearchWindow_AppliesItsOptions_AndRefusesABadPattern()
     {
         using var w = new World();
         var vault = w.Open("Detail.kdbx", ("Bank", "anna", "", "Kontonummer 123"), ("Mail", "bob", "", ""));
@@ -217,7 +217,7 @@ public sealed class SearchClipboardJobTests
     }
 
     [AvaloniaFact]
-    public async Task C5_QuickSearch_SearchesEveryOpenDatabase_CopiesAndRunsItsActions()
+    public async Task QuickSearch_SearchesEveryOpenDatabase_CopiesAndRunsItsActions()
     {
         using var w = new World();
         var privat = w.Open("Privat.kdbx", ("Bank", "anna", "http://127.0.0.1:9/", ""));
@@ -271,10 +271,10 @@ public sealed class SearchClipboardJobTests
         flyout.Close();
     }
 
-    // ----- D: password generator -----
+    // ----- password generator -----
 
     [AvaloniaFact]
-    public async Task D1_GeneratorFromTheMenu_CopiesItsPassword_AndTheClipboardIsClearedAfterTheTimeout()
+    public async Task GeneratorFromTheMenu_CopiesItsPassword_AndTheClipboardIsClearedAfterTheTimeout()
     {
         using var w = new World();
         (AppSettingsStore.Current.IsClipboardClearEnabled, AppSettingsStore.Current.ClipboardClearSeconds) = (true, 1);
@@ -294,7 +294,7 @@ public sealed class SearchClipboardJobTests
     }
 
     [AvaloniaFact]
-    public async Task D2_GeneratorInTheEntryEditor_FillsPasswordAndRepeat_AndTheQualityFollows()
+    public async Task GeneratorInTheEntryEditor_FillsPasswordAndRepeat_AndTheQualityFollows()
     {
         using var w = new World();
         var vault = w.Open("Editor.kdbx", ("Bank", "anna", "", ""));
@@ -318,10 +318,10 @@ public sealed class SearchClipboardJobTests
         Assert.Equal(generated, vault.Entries[0].Entry.Strings.ReadSafe(PwDefs.PasswordField));
     }
 
-    // ----- E: clipboard, auto-type, system-wide hotkeys -----
+    // ----- clipboard, auto-type, system-wide hotkeys -----
 
     [AvaloniaFact]
-    public async Task E1_E2_CopiedFields_StayUntilTheTimeout_AndLockingClearsWhatIsPending()
+    public async Task CopiedFields_StayUntilTheTimeout_AndLockingClearsWhatIsPending()
     {
         using var w = new World();
         (AppSettingsStore.Current.IsClipboardClearEnabled, AppSettingsStore.Current.ClipboardClearSeconds) = (true, 60);
@@ -360,7 +360,7 @@ public sealed class SearchClipboardJobTests
     }
 
     [AvaloniaFact]
-    public async Task E3_AutoType_OnThisSystem_EndsInItsErrorDialog_WholeSequenceAndPasswordOnly()
+    public async Task AutoType_OnThisSystem_EndsInItsErrorDialog_WholeSequenceAndPasswordOnly()
     {
         Assert.SkipWhen(OperatingSystem.IsMacOS(), "macOS types for real");
         using var w = new World();
@@ -385,7 +385,7 @@ public sealed class SearchClipboardJobTests
     }
 
     [AvaloniaFact]
-    public async Task E5_SystemWideHotkeys_InSettings_ShowTheFailedRegistration_RefuseRebinding_AndReset()
+    public async Task SystemWideHotkeys_InSettings_ShowTheFailedRegistration_RefuseRebinding_AndReset()
     {
         Assert.SkipWhen(OperatingSystem.IsMacOS() || OperatingSystem.IsWindows(), "a real registrar exists there");
         using var w = new World();

@@ -123,7 +123,7 @@ public sealed class SettingsJobTests
         return vault;
     }
 
-    // ---- G: quick unlock ----
+    // ---- quick unlock ----
 
     [AvaloniaFact]
     public async Task QuickUnlock_WithoutGate_OffersNothing_AsksForThePassword_AndSettingsRevokesAStoredRecord()
@@ -158,7 +158,7 @@ public sealed class SettingsJobTests
         owner.Close();
     }
 
-    // ---- H: updates ----
+    // ---- updates ----
 
     static UpdateFeedServer ForgedFeed(string dir)
     {
@@ -241,7 +241,7 @@ public sealed class SettingsJobTests
         settings.Close();
     }
 
-    // ---- I: settings ----
+    // ---- settings ----
 
     [AvaloniaFact]
     public void SettingsWindow_SavesEveryOptionAtOnce_AndAFreshWindowReadsThemBack()
@@ -382,7 +382,7 @@ public sealed class SettingsJobTests
         settings.Close();
     }
 
-    // ---- J: help, about, tray, start-up ----
+    // ---- help, about, tray, start-up ----
 
     [AvaloniaFact]
     public void Help_OpensOnce_WithItsTopics_AndTheShortcutsInForce()
@@ -416,7 +416,7 @@ public sealed class SettingsJobTests
     static void ClickItem(TrayIcon icon, string header) =>
         ((INativeMenuItemExporterEventsImplBridge)icon.Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == header)).RaiseClicked();
 
-    /// <summary>J3-J5 in the order a session has them: hidden start, the tray's menu, close hides, quit asks about unsaved work.</summary>
+    /// <summary>In the order a session has them: hidden start, the tray's menu, close hides, quit asks about unsaved work.</summary>
     [AvaloniaFact]
     public async Task HiddenStart_TrayShowsTheLockedLastDatabase_CloseHides_QuitAsksAboutUnsavedWork()
     {

@@ -4,7 +4,7 @@ using Avalonia.Input;
 namespace VelmeVan.App.Services;
 
 /// <summary>Which vault shortcut a key press stands for, given the entry it would act on. Pulled out of the
-/// window code-behind so that the mapping and the guards around it (#2005) are testable.</summary>
+/// window code-behind so that the mapping and the guards around it are testable.</summary>
 public static class VaultShortcuts
 {
     /// <param name="bindings">The shortcut set, in effect — built-in defaults overlaid with the user's choices.</param>

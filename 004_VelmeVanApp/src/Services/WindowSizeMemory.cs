@@ -112,6 +112,6 @@ public static class WindowSizeMemory
 
     /// <summary>Whether a just-closed window's <i>position</i> should replace what is remembered — the same normal
     /// state <see cref="ShouldRemember"/> needed, for the same reason: a maximized/fullscreen window's position is a
-    /// parked coordinate, not somewhere the user dragged (#2138).</summary>
+    /// parked coordinate, not somewhere the user dragged.</summary>
     public static bool ShouldRememberPosition(bool isNormalState) => isNormalState;
 }

@@ -1,6 +1,6 @@
 namespace VelmeVan.App.Services;
 
-/// <summary>Judges whether the foreground window may receive input from this app (#2024). With nothing to go
+/// <summary>Judges whether the foreground window may receive input from this app. With nothing to go
 /// on, the answer is the permissive one, because refusing a valid event would be worse than allowing one.</summary>
 public static class WindowsElevation
 {

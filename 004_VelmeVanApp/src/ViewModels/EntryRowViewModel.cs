@@ -23,7 +23,7 @@ public sealed partial class EntryRowViewModel : ViewModelBase
     public string Notes => Entry.Strings.ReadSafe(PwDefs.NotesField);
     public string Tags => StrUtil.TagsToString(Entry.Tags, cpAlphaSort: true);
 
-    /// <summary>The entry's glyph from its gallery icon (Feature 25).</summary>
+    /// <summary>The entry's glyph from its gallery icon.</summary>
     public FluentIcons.Common.Symbol Icon => Services.PwIconMapper.ToSymbol(Entry.IconId);
 
     /// <summary>
@@ -43,13 +43,13 @@ public sealed partial class EntryRowViewModel : ViewModelBase
         }
     }
 
-    /// <summary>Expired (Feature 30) — red marking.</summary>
+    /// <summary>Expired — red marking.</summary>
     public bool IsExpired => Services.EntryExpiry.IsExpired(Entry, System.DateTime.UtcNow);
 
-    /// <summary>Expiring soon (Feature 30) — yellow marking.</summary>
+    /// <summary>Expiring soon — yellow marking.</summary>
     public bool IsExpiringSoon => Services.EntryExpiry.IsExpiringSoon(Entry, System.DateTime.UtcNow);
 
-    /// <summary>Display of expiry (Feature 30).</summary>
+    /// <summary>Display of expiry.</summary>
     public string ExpiryNote
     {
         get
@@ -65,7 +65,7 @@ public sealed partial class EntryRowViewModel : ViewModelBase
     }
     public string Password => Entry.Strings.ReadSafe(PwDefs.PasswordField);
 
-    /// <summary>The entry's group path (Feature 17) for the entry lists; empty if ungrouped.</summary>
+    /// <summary>The entry's group path for the entry lists; empty if ungrouped.</summary>
     public string GroupPath => Entry.ParentGroup?.GetFullPath(" / ", !Services.AppSettingsStore.Current.HideRootGroupInPaths)
                                ?? string.Empty;
 
@@ -97,7 +97,7 @@ public sealed partial class EntryRowViewModel : ViewModelBase
         OnPropertyChanged(nameof(IsPasswordVisible));
     }
 
-    /// <summary>Recomputes the group path after a move (Feature 17).</summary>
+    /// <summary>Recomputes the group path after a move.</summary>
     public void RaiseGroupPathChanged() => OnPropertyChanged(nameof(GroupPath));
 
     /// <summary>True when the entry carries TOTP settings.</summary>

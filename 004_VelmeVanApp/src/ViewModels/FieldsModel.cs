@@ -43,7 +43,7 @@ public sealed partial class FieldRowViewModel : ViewModelBase
 }
 
 /// <summary>
-/// Feature 13 — field management: add/rename/remove fields and
+/// Field management: add/rename/remove fields and
 /// change their protection.
 /// </summary>
 public sealed partial class FieldSchemaViewModel : ViewModelBase
