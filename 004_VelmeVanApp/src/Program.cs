@@ -20,11 +20,10 @@ sealed class Program
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        var builder = AppBuilder.Configure<App>()
+        return AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .With(new MacOSPlatformOptions { DisableDefaultApplicationMenuItems = true })
             .WithInterFont()
             .LogToTrace();
-        return builder;
     }
 }

@@ -21,7 +21,7 @@ public partial class DialogBanner : UserControl
         AvaloniaProperty.Register<DialogBanner, string>(nameof(Subtitle), string.Empty);
 
     public static readonly StyledProperty<Symbol> SymbolProperty =
-        AvaloniaProperty.Register<DialogBanner, Symbol>(nameof(Symbol), (Symbol)164);
+        AvaloniaProperty.Register<DialogBanner, Symbol>(nameof(Symbol), Symbol.Key);
 
     public DialogBanner()
     {

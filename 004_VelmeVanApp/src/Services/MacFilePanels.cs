@@ -64,14 +64,14 @@ public static class MacFilePanels
             // skipped and not counted.
             for (nuint index = 0; index < total; index++)
             {
-                var controller = SendPointerWithIndex(windows, objectAtIndex, index);
-                if (controller == nint.Zero || SendIsKindOf(controller, isKindOf, panel) == 0)
+                var panelWindow = SendPointerWithIndex(windows, objectAtIndex, index);
+                if (panelWindow == nint.Zero || SendIsKindOf(panelWindow, isKindOf, panel) == 0)
                     continue;
-                if (SendPointer(controller, getAccessoryView) == nint.Zero)
+                if (SendPointer(panelWindow, getAccessoryView) == nint.Zero)
                     continue;
                 // Setting the accessory view to nil detaches it, so the returned total counts only
                 // panels whose view was non-nil before the call.
-                SendPointerWithArg(controller, setAccessoryView, nint.Zero);
+                SendPointerWithArg(panelWindow, setAccessoryView, nint.Zero);
                 released++;
             }
             return released;

@@ -106,9 +106,9 @@ public static class MacFocusSnapshot
         try
         {
             var app = objc_getClass("NSApplication");
-            var active = SendPointer(app, sel_registerName("sharedApplication"));
+            var application = SendPointer(app, sel_registerName("sharedApplication"));
             // "?" marks a value that could not be read, kept apart from "nein".
-            var activeText = active == nint.Zero ? "?" : YesNo(SendBool(active, sel_registerName("isActive")));
+            var activeText = application == nint.Zero ? "?" : YesNo(SendBool(application, sel_registerName("isActive")));
             var keyText = window == nint.Zero ? "?" : YesNo(SendBool(window, sel_registerName("isKeyWindow")));
             var workspace = SendPointer(objc_getClass("NSWorkspace"), sel_registerName("sharedWorkspace"));
             var front = workspace == nint.Zero ? nint.Zero : SendPointer(workspace, sel_registerName("frontmostApplication"));

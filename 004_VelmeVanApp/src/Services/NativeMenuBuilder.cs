@@ -116,14 +116,12 @@ public static class NativeMenuBuilder
             // Linked files get a leading marker and two spaces before the name; unlinked files
             // show the bare file name.
             var row = new NativeMenuItem(linked ? $"\u2601\uFE0E  {label}" : label);
-            // Copies the path into a local so each row's handler opens its own file.
-            var captured = recent;
             row.Click += async (_, _) =>
             {
                 // Checked at click time, not build time, because the window or its view model can
                 // change after the submenu was filled.
                 if (MainWindow == null || Shell == null) return;
-                await DatabaseFileCommands.OpenRecentAsync(MainWindow, Shell, captured);
+                await DatabaseFileCommands.OpenRecentAsync(MainWindow, Shell, recent);
             };
             submenu.Items.Add(row);
         }

@@ -105,7 +105,7 @@ public static class SyncCommands
             ? null
             : ShowProgress(owner, Describe(link), cancellation);
 
-        bool preserved = false;
+        bool completed = false;
         bool savedLocally = false;
         vault.IsSyncing = true;
         try
@@ -169,7 +169,7 @@ public static class SyncCommands
             await ReportAsync(owner, result, link, silent).ConfigureAwait(true);
             // Set only after Record, Apply and the report have all run; any earlier exception
             // leaves it false and triggers the reload in the finally block.
-            preserved = true;
+            completed = true;
             return true;
         }
         catch (OperationCanceledException)
@@ -224,7 +224,7 @@ public static class SyncCommands
             vault.IsSyncing = false;
             // Nicht abgeschlossen, aber die laufende Fassung schon gespeichert:
             // dann zurückholen, was auf der Platte steht.
-            if (!preserved && savedLocally && vault.Session.IsOpen)
+            if (!completed && savedLocally && vault.Session.IsOpen)
                 vault.ReloadAfterSync(true);
         }
     }

@@ -65,8 +65,7 @@ public static class UnsavedRecovery
             return null;
         }
 
-        // GetLastWriteTime returns local time, not UTC, despite the variable name.
-        DateTime writtenUtc = File.GetLastWriteTime(source);
+        DateTime writtenLocal = File.GetLastWriteTime(source);
         // The backup is opened with the live database's master key, so it can only be read if that
         // key has not changed since the backup was written.
         PwDatabase recovered = KdbxBytes.Load(File.ReadAllBytes(source), database.MasterKey);
@@ -74,6 +73,6 @@ public static class UnsavedRecovery
         // The backup is deleted only after a successful merge; if loading or merging throws, the
         // file stays for the next attempt.
         File.Delete(source);
-        return writtenUtc;
+        return writtenLocal;
     }
 }

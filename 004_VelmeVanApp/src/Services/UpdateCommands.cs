@@ -211,9 +211,9 @@ public static class UpdateCommands
 
             // Die Version, von der aus zurückgesetzt wird, gilt als übersprungen, damit sie nicht
             // gleich wieder angeboten wird.
-            if (UpdateVersion.TryParse(AppVersion.Current, out var after))
+            if (UpdateVersion.TryParse(AppVersion.Current, out var current))
             {
-                AppSettingsStore.Current.SkippedUpdateVersion = after.ToString();
+                AppSettingsStore.Current.SkippedUpdateVersion = current.ToString();
                 AppSettingsStore.Save();
             }
 

@@ -743,7 +743,7 @@ namespace VelmeVan.App.ViewModels
             TotpCode = TotpCalculator.GenerateCode(_totp);
             // The remaining time is truncated to whole seconds, e.g. 12.8 seconds shows as 12.
             TotpSecondsRemaining = (int)TotpCalculator.TimeRemaining(_totp).TotalSeconds;
-            TotpPeriod = (int)_totp.Period;
+            TotpPeriod = _totp.Period;
         }
 
         [RelayCommand]

@@ -146,6 +146,6 @@ public sealed partial class EntryRowViewModel : ViewModelBase
         TotpSecondsRemaining = (int)TotpCalculator.TimeRemaining(_totp).TotalSeconds;
         // TotpPeriod starts at 30 and is only replaced here, so rows without TOTP keep 30 as the
         // bar's denominator.
-        TotpPeriod = (int)_totp.Period;
+        TotpPeriod = _totp.Period;
     }
 }

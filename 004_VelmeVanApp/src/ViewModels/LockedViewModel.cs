@@ -11,10 +11,9 @@ public sealed class LockedViewModel : ViewModelBase
         Session = session;
         OnUnlocked = onUnlocked;
         OnCloseToStart = onCloseToStart;
-        var path = Path;
         // Biometrics need both a capability on this machine and enrolment for this very path, so
         // the locked path takes precedence when it is present.
-        CanUseBiometrics = BiometricUnlockCommands.IsAvailable && BiometricUnlockCommands.IsEnrolledFor(path);
+        CanUseBiometrics = BiometricUnlockCommands.IsAvailable && BiometricUnlockCommands.IsEnrolledFor(Path);
         BiometricLabel = Localisation.Strings.Format("BiometrieEntsperrenMit", BiometricUnlockCommands.GateName);
     }
 

@@ -139,7 +139,7 @@ public sealed partial class QuickSearchHitViewModel : ViewModelBase
 		TotpCode = TotpCalculator.GenerateCode(_totp);
 		// The cast truncates, so 12.8 seconds left shows as 12.
 		TotpSecondsRemaining = (int)TotpCalculator.TimeRemaining(_totp).TotalSeconds;
-		TotpPeriod = (int)_totp.Period;
+		TotpPeriod = _totp.Period;
 	}
 
 	partial void OnTotpSecondsRemainingChanged(int value) => OnPropertyChanged(nameof(IsTotpExpiring));

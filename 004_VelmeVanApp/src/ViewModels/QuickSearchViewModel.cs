@@ -306,8 +306,8 @@ public sealed partial class QuickSearchViewModel : ViewModelBase
         if (anlegenMoeglich)
             Groups.Add(QuickSearchGroupViewModel.New(term, _currentGroup!.Name));
 
-        foreach (var treffer1 in treffer)
-            Groups.Add(QuickSearchGroupViewModel.Filtered(treffer1, KinderZahl(treffer1.Group)));
+        foreach (var choice in treffer)
+            Groups.Add(QuickSearchGroupViewModel.Filtered(choice, KinderZahl(choice.Group)));
     }
 
     /// <summary>Wie viele Untergruppen einer Gruppe in dieser Wahl auch wählbar
@@ -355,9 +355,9 @@ public sealed partial class QuickSearchViewModel : ViewModelBase
         SelectedGroup = null;
         // Same rule as in Search: label hits only when several databases are open.
         var showLabel = _shell.Tabs.Count(t => t.Vault is not null) > 1;
-        foreach (var group in matches)
+        foreach (var match in matches)
         {
-            var (entry, tab) = group;
+            var (entry, tab) = match;
             Hits.Add(new QuickSearchHitViewModel(entry, tab.Header, tab, showLabel));
         }
         SelectedHit = Hits.FirstOrDefault();
@@ -369,11 +369,11 @@ public sealed partial class QuickSearchViewModel : ViewModelBase
         Hits.Clear();
         Actions.Clear();
         // Actions that need a sync link are hidden unless the target vault has one.
-        var linkedVault = TargetVault is { } targetVault && SyncCommands.LinkFor(targetVault) is not null;
+        var hasSyncLink = TargetVault is { } targetVault && SyncCommands.LinkFor(targetVault) is not null;
         var exactActionFound = false;
         foreach (var actionMatch in QuickSearchActions.Find(SearchText))
         {
-            if (!QuickSearchActions.IsAvailable(actionMatch.Action, CanSearch, linkedVault)) continue;
+            if (!QuickSearchActions.IsAvailable(actionMatch.Action, CanSearch, hasSyncLink)) continue;
             Actions.Add(new QuickSearchActionViewModel(actionMatch));
             if (actionMatch.IsExact) exactActionFound = true;
         }

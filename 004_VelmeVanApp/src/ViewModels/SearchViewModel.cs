@@ -47,7 +47,7 @@ public sealed partial class SearchViewModel : ViewModelBase
         // The view only distinguishes case-sensitive from not, so any ignore-case comparison
         // (ordinal, current or invariant culture) maps to MatchCase false, and every other mode
         // maps to true.
-        _matchCase = !StrUtilGetIgnoreCase(sp.ComparisonMode);
+        _matchCase = !IsIgnoreCase(sp.ComparisonMode);
         _matchDiacritics = sp.MatchDiacritics;
         _excludeExpired = sp.ExcludeExpired;
         _respectEntrySearchingDisabled = sp.RespectEntrySearchingDisabled;
@@ -56,7 +56,7 @@ public sealed partial class SearchViewModel : ViewModelBase
         _useXPath = sp.SearchMode == PwSearchMode.XPath;
     }
 
-    private static bool StrUtilGetIgnoreCase(StringComparison sc) => sc switch
+    private static bool IsIgnoreCase(StringComparison sc) => sc switch
     {
         StringComparison.OrdinalIgnoreCase => true,
         StringComparison.CurrentCultureIgnoreCase => true,

@@ -45,10 +45,10 @@ public sealed class StartViewModel : ViewModelBase
         var rows = new List<RecentDatabaseViewModel>();
         foreach (var path in paths)
         {
-            // A row is marked as having a session only when a sync link is remembered for that
+            // A row is marked as synced only when a sync link is remembered for that
             // exact path.
-            var hasSession = SyncLinkMemory.For(settings.SyncLinks, path) != null;
-            rows.Add(new RecentDatabaseViewModel(path, hasSession));
+            var isSynced = SyncLinkMemory.For(settings.SyncLinks, path) != null;
+            rows.Add(new RecentDatabaseViewModel(path, isSynced));
         }
         return rows;
     }

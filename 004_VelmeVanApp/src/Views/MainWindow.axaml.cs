@@ -95,9 +95,8 @@ public partial class MainWindow : Window
             var update = UpdateCommands.CheckOnStartupAsync();
             // Reopen the last database(s) so the app doesn't come back to nothing.
             await DatabaseFileCommands.OpenLastUsedAsync(this, shell);
-            var shown = shell;
             var decided = await update;
-            await UpdateCommands.PromptIfAvailableAsync(this, shown, decided);
+            await UpdateCommands.PromptIfAvailableAsync(this, shell, decided);
         };
         Closing += (_, _) => RememberWindowSize();
     }

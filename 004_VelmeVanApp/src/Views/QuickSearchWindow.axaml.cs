@@ -277,9 +277,9 @@ public partial class QuickSearchWindow : Window
         // layout pass have created the controls.
         Dispatcher.UIThread.Post(() =>
         {
-            var hit = this.FindControl<TextBox>("SearchBox");
-            hit?.Focus();
-            hit?.SelectAll();
+            var searchBox = this.FindControl<TextBox>("SearchBox");
+            searchBox?.Focus();
+            searchBox?.SelectAll();
             // Der vorausgewählte Treffer soll in der Liste sichtbar sein.
             if (Vm?.SelectedHit is { } vorausgewaehlt)
                 this.FindControl<ListBox>("HitList")?.ScrollIntoView(vorausgewaehlt);
@@ -466,10 +466,10 @@ public partial class QuickSearchWindow : Window
         // Während der Gruppenwahl gilt nur das Kürzel für eine neue Gruppe.
         if (Vm is { IsPickingGroup: true } pickingGroups)
         {
-            VaultShortcut zielteil = VaultShortcuts.Resolve(
+            VaultShortcut shortcut = VaultShortcuts.Resolve(
                 e.Key, e.KeyModifiers, ShortcutBindings.Effective(
                     AppSettingsStore.Current.ShortcutOverrides, true), false, false);
-            if (zielteil == VaultShortcut.NewGroup)
+            if (shortcut == VaultShortcut.NewGroup)
             {
                 _ = NewGroupFromPickerAsync(pickingGroups);
                 e.Handled = true;

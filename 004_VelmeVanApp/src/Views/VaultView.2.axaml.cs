@@ -101,7 +101,7 @@ public partial class VaultView : UserControl
 		var flyout = new MenuFlyout();
 		// The move submenu below is built only when an entry is selected; the other items are
 		// added either way.
-		bool has = vm.SelectedEntry is not null;
+		bool hasSelectedEntry = vm.SelectedEntry is not null;
 
 		Handle("BenutzernameKopieren", Symbol.Person, () => OnCopyUserName(this, new RoutedEventArgs()), true, "Ctrl+U");
 		Handle("PasswortKopieren", Symbol.Key, () => OnCopyPassword(this, new RoutedEventArgs()), true, "Ctrl+C");
@@ -133,7 +133,7 @@ public partial class VaultView : UserControl
 		Handle("EintragDuplizieren", Symbol.Copy, () => _ = DuplicateEntryAsync(), true);
 
 		// Ziele zum Verschieben; nur Gruppen, in die der Eintrag verschoben werden kann.
-		if (has && vm.SelectedEntry is { } selected)
+		if (hasSelectedEntry && vm.SelectedEntry is { } selected)
 		{
 			MenuItem move = Item(Strings.Get("EintragInGruppeVerschieben"), Symbol.FolderOpen);
 			// Targets the entry cannot be moved into are skipped, so the submenu can end up empty.
