@@ -166,11 +166,14 @@ public sealed partial class SyncTargetViewModel : ObservableObject
         }).ConfigureAwait(true);
     }
 
+    /// <summary>
+    /// False at the storage start: an empty trail, or only a share's start folder left.
+    /// </summary>
+    private bool CanGoUp => _trail.Count > (SelectedStorage?.StartItemId is null ? 0 : 1);
+
     public async Task GoUpAsync(CancellationToken cancellationToken = default)
     {
-        // Empty trail, or only a share's start folder left, means already at the storage start;
-        // nothing to go up to.
-        if (_trail.Count == 0 || (_trail.Count == 1 && SelectedStorage?.StartItemId is not null))
+        if (!CanGoUp)
         {
             return;
         }
@@ -246,9 +249,8 @@ public sealed partial class SyncTargetViewModel : ObservableObject
         var items = await _graph.ListChildrenAsync(DriveId!, CurrentFolderId, cancellationToken).ConfigureAwait(true);
 
         Items.Clear();
-        // The parent link is shown whenever GoUp has somewhere to go, so not at a share's start
-        // folder.
-        if (_trail.Count > (SelectedStorage?.StartItemId is null ? 0 : 1))
+        // The parent link is shown only where GoUp has somewhere to go.
+        if (CanGoUp)
         {
             Items.Add(new SyncBrowserItem { Name = "…", IsParentLink = true });
         }
