@@ -129,7 +129,7 @@ public sealed class SearchClipboardJobTests
     }
 
     /// <summary>An item of the window's menu bar (the NativeMenu, exported on Linux through DBus), as its exporter clicks it.</summary>
-    static void Menu(Window window, string key)
+    internal static void Menu(Window window, string key)
     {
         static IEnumerable<NativeMenuItem> All(NativeMenu menu) =>
             menu.Items.OfType<NativeMenuItem>().SelectMany(i => i.Menu is { } sub ? All(sub).Prepend(i) : [i]);

@@ -484,6 +484,9 @@ public sealed class SyncJobTests
         Assert.False(await SyncCommands.SyncAsync(w.Window, vault, silent: true));
         Assert.Equal(Strings.Get("GrundNichtAngemeldet"), vault.SyncStateText);
         Assert.Empty(w.Window.OwnedWindows);
+        // The menu bar's sync is the user's own: it asks for the sign-in.
+        SearchClipboardJobTests.Menu(w.Window, "Synchronisieren");
+        await Answer(w.Window, "TitelBeiMicrosoftAnmelden", "Abbrechen");
 
         // Nextcloud without a stored app password (a new start): asks to connect again.
         links[^1] = new DatabaseSyncLink { DatabasePath = vault.DatabasePath, Provider = "nextcloud",

@@ -461,7 +461,7 @@ private static bool IsSyncLinked => Vault?.IsSyncLinked == true;
     private static async Task OnSync()
     {
         if (MainWindow == null || Vault == null) return;
-        await SyncCommands.SyncAsync(MainWindow, Vault, silent: true);
+        await SyncCommands.SyncAsync(MainWindow, Vault);
     }
 
     private static async Task OnCloseDatabase()
