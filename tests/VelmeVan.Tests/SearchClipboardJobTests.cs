@@ -238,6 +238,18 @@ public sealed class SearchClipboardJobTests
         flyout.KeyPressQwerty(PhysicalKey.U, RawInputModifiers.Meta | RawInputModifiers.Shift);
         Assert.Equal(Strings.Format("SchnellsucheGeoeffnet", "http://127.0.0.1:9/"), vm.Notice);
 
+        // With its Auto-Type off, the entry is not typed, and still opens in the editor.
+        vm.SelectedHit!.Entry.AutoType.Enabled = false;
+        flyout.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Meta);
+        Assert.Equal(Strings.Get("AutoTypeIstFuerDiesenEintragAus"), vm.Notice);
+        Assert.True(flyout.IsVisible);
+        flyout.KeyPressQwerty(PhysicalKey.E, RawInputModifiers.Meta);
+        var bank = await Shown<EditEntryWindow>();
+        Assert.Equal("Bank", ((EntryEditorViewModel)bank.DataContext!).Title);
+        Click(bank, Strings.Get("Abbrechen"));
+        QuickSearchCommands.Toggle(w.Window);
+        vm = (QuickSearchViewModel)(await Shown<QuickSearchWindow>()).DataContext!;
+
         // A title nothing has becomes a new entry in a group picked in the flyout; it is saved at once.
         vm.SearchText = "Neuer Zugang";
         Assert.Equal(QuickSearchAction.NewEntry, vm.SelectedAction!.Action);

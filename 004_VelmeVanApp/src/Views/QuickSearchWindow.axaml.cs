@@ -605,12 +605,6 @@ public partial class QuickSearchWindow : Window
     private async Task EditHitAsync()
     {
         if (Vm?.SelectedHit is not { } hit) return;
-        // Editing is refused for entries where Auto-Type is switched off; the notice explains why.
-        if (!AutoTypeFields.IsEnabledFor(hit.Entry))
-        {
-            Notice(Strings.Get("AutoTypeIstFuerDiesenEintragAus"), hold: true);
-            return;
-        }
         if (hit.Tab.Vault is not { } vault) return;
         HideFlyout();
         await EntryDialogCommands.EditAsync(null, vault, vault.CreateEditorFor(hit.Entry), true);
@@ -694,6 +688,12 @@ public partial class QuickSearchWindow : Window
     {
         QuickSearchHitViewModel? hit = Vm?.SelectedHit;
         if (hit == null) return;
+        // Auto-Type is refused for entries where it is switched off; the notice explains why.
+        if (!AutoTypeFields.IsEnabledFor(hit.Entry))
+        {
+            Notice(Strings.Get("AutoTypeIstFuerDiesenEintragAus"), hold: true);
+            return;
+        }
         // Takes over the remembered app and clears the field, so HideFlyout cannot release the
         // handle again. The finally block below releases it exactly once, after typing.
         IntPtr ziel = _previousApp;
