@@ -55,7 +55,7 @@ public partial class VaultView : UserControl
             FontSize = 13.0
         };
         Grid.SetRow(codeText, 0);
-        codeText.Bind(TextBlock.TextProperty, new Binding(nameof(EntryRowViewModel.TotpPeriodStart)));
+        codeText.Bind(TextBlock.TextProperty, new Binding(nameof(EntryRowViewModel.TotpCode)));
         grid.Children.Add(codeText);
 
         var progressBar = new ProgressBar
